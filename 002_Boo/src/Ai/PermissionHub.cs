@@ -1,0 +1,15 @@
+namespace Boo.Ai;
+
+public enum PermissionDecision
+{
+    Allow,
+    AllowAlways,
+    Deny,
+}
+
+public enum PermissionMode
+{
+    Edit,
+    ReadOnly,
+    Full,
+}

@@ -1,0 +1,3 @@
+namespace Boo.Workspace;
+
+public sealed record AgentStep(string Time, string Text, bool IsText, bool IsError);

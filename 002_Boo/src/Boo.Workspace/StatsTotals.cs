@@ -1,0 +1,7 @@
+namespace Boo.Workspace;
+
+public sealed record StatsTotals(
+    string TotalLines,
+    string TotalFiles,
+    string LanguageCount,
+    string MainLanguage);
