@@ -12,4 +12,5 @@ public enum PermissionMode
     Edit,
     ReadOnly,
     Full,
+    Safe,
 }

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 
 namespace Boo.Workspace;
 
-/// <summary>A chat message at rest. <c>Role</c> is the <see cref="MessageRole"/> name rather than the enum.</summary>
+/// <summary>A chat message at rest. <c>Role</c> is the <see cref="ChatRole"/> name rather than the enum.</summary>
 /// <param name="Images">Absolute paths of pasted images.</param>
 public sealed record SavedMessage(string Role, string Text, List<string>? Images = null, string? ChangeSet = null);
 
@@ -94,7 +94,7 @@ public static class WorkspaceSessionStore
             // provided the user said something in it.
             if (data.Conversations.Count == 0 && data.Chat is { Count: > 0 } chat)
             {
-                if (chat.Any(m => m.Role == nameof(MessageRole.User)))
+                if (chat.Any(m => m.Role == nameof(ChatRole.User)))
                 {
                     var migrated = new Conversation
                     {

@@ -67,4 +67,33 @@ public static partial class CodeTodoScanner
 
     /// <summary>Límite por proyecto: un repo puede llevar miles de marcas.</summary>
     public const int MaxTodos = 300;
+
+    /// <summary>
+    /// Las marcas de los archivos de código bajo <paramref name="roots"/>, fuera de las carpetas
+    /// ocultas: como mucho <see cref="MaxTodos"/>, y cuántas hay en total.
+    /// </summary>
+    public static (List<TodoHit> Hits, int Total) Scan(IEnumerable<string> roots)
+    {
+        var hits = new List<TodoHit>();
+        var total = 0;
+        foreach (var root in roots)
+        {
+            foreach (var file in ProjectFiles.Enumerate(root))
+            {
+                if (InHiddenFolder(root, file) || !Languages.ContainsKey(Path.GetExtension(file))) continue;
+                string[] lines;
+                try { lines = File.ReadAllLines(file); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }
+
+                for (var i = 0; i < lines.Length; i++)
+                {
+                    if (lines[i].Length > MaxLineLength || TodoPattern().Match(lines[i]) is not { Success: true } m) continue;
+                    if (++total > MaxTodos) continue;
+                    hits.Add(new TodoHit(file, Path.GetRelativePath(root, file), i + 1,
+                        m.Groups[1].Value, Clean(m.Groups[2].Value), Clean(lines[i])));
+                }
+            }
+        }
+        return (hits, total);
+    }
 }

@@ -19,6 +19,13 @@ public static class ProjectSpace
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
     };
 
+    /// <summary>Lo que guarda <c>boo-espacio.json</c>: el nombre y las carpetas, relativas a la del espacio.</summary>
+    public sealed class SpaceFile
+    {
+        public string Name { get; set; } = "";
+        public List<string> Folders { get; set; } = [];
+    }
+
     public static bool IsSpace(string root) => File.Exists(Path.Combine(root, FileName));
 
     /// <summary>Rutas absolutas de los proyectos del espacio (relativas a su carpeta), solo los que existen.</summary>

@@ -130,8 +130,8 @@ public sealed class ClaudeCodeProvider(string exePath, int booPort = 5199) : IAi
         if (req.ImageList.Count > 0)
         {
             args.Add("--add-dir");
-            args.Add(Workspace.Attachments.Dir);
-            prompt += Workspace.Attachments.PromptNote(req.ImageList);
+            args.Add(Services.Attachments.Dir);
+            prompt += Services.Attachments.PromptNote(req.ImageList);
         }
 
         var gotResult = false;
@@ -324,14 +324,14 @@ public sealed class ClaudeCodeProvider(string exePath, int booPort = 5199) : IAi
             switch (Str(b, "type"))
             {
                 case "text" when Str(b, "text") is { Length: > 0 } txt:
-                    events.Report(new SubagentActivityEvent(parentId, txt.Trim(), final: true));
+                    events.Report(new SubagentActivityEvent(parentId, txt.Trim(), IsText: true));
                     break;
 
                 case "tool_use":
                 {
                     var name = Str(b, "name") ?? "herramienta";
                     var input = b.TryGetProperty("input", out var i) ? i : default;
-                    events.Report(new SubagentActivityEvent(parentId, Describe(name, input, req.WorkingDirectory), final: false));
+                    events.Report(new SubagentActivityEvent(parentId, Describe(name, input, req.WorkingDirectory), IsText: false));
 
                     if (Str(b, "id") is { } cid && name is "Bash" or "PowerShell")
                     {
@@ -363,7 +363,7 @@ public sealed class ClaudeCodeProvider(string exePath, int booPort = 5199) : IAi
                 {
                     var failed = "↳ falló: " + FirstLine(ToolResultText(b));
                     if (parentId == null) events.Report(new ActivityEvent("  " + failed));
-                    else events.Report(new SubagentActivityEvent(parentId, failed, final: false));
+                    else events.Report(new SubagentActivityEvent(parentId, failed, IsText: false));
                 }
 
                 if (tid != null && commandIds.Remove(tid))

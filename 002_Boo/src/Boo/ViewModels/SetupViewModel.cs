@@ -203,25 +203,9 @@ public sealed partial class SetupViewModel : ObservableObject
     {
         if (MessageBox.Show("¿Restaurar el texto por defecto de \"Qué explicar\" y \"Normas\"?",
             "Boo", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
-        WhatToExplain =
-            "- Decisiones de arquitectura: capas, patrones, estructura de carpetas y cómo se comunican las piezas.\n" +
-            "- Cada librería o dependencia nueva: por qué esa y no otra.\n" +
-            "- Modelos de datos y cambios de base de datos (tablas, columnas, índices, migraciones, scripts SQL).\n" +
-            "- Trozos de código no triviales: algoritmos, async/concurrencia, manejo de errores, caché, transacciones.\n" +
-            "- Decisiones de seguridad: autenticación, autorización, validación de entradas, secretos.\n" +
-            "- Decisiones de rendimiento.\n" +
-            "- Refactors o cambios de enfoque, y por qué el enfoque anterior no servía.\n" +
-            "- Configuración e infraestructura: inyección de dependencias, appsettings, despliegue.";
-        Rules =
-            "1. Llama a explain_decision justo después de escribir el código de cada decisión, antes de pasar a lo siguiente.\n" +
-            "2. Una llamada por decisión. No agrupes varias decisiones en una sola explicación.\n" +
-            "3. Explica el PORQUÉ, no solo el qué: qué problema había, qué alternativas consideraste, por qué las descartaste y qué consecuencias tiene.\n" +
-            "4. Incluye el fragmento de código clave (no archivos enteros, máximo ~40 líneas) y las rutas de los archivos tocados.\n" +
-            "5. Escribe en español, claro, como a un compañero que quiere aprender. Sin relleno ni frases de marketing.\n" +
-            "6. Si usas un patrón o concepto (p. ej. Repository, CQRS, IDbContextFactory, Result<T>), explica brevemente qué es y por qué encaja aquí.\n" +
-            "7. No expliques cambios triviales (renombrar, typos, formato).\n" +
-            "8. Al empezar y al terminar cada tarea llama a get_pending_questions; si hay preguntas, contéstalas con answer_question.\n" +
-            "9. Si el servidor Boo no responde, sigue trabajando con normalidad.";
+        var defaults = new AppSettings();
+        WhatToExplain = defaults.WhatToExplain;
+        Rules = defaults.Rules;
         StatusMessage = "Restaurado (sin guardar todavía).";
     }
 

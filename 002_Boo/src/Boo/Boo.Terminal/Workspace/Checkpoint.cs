@@ -149,12 +149,8 @@ public sealed class Checkpoint
     private static byte[]? SafeRead(string f) { try { return File.ReadAllBytes(f); } catch (IOException) { return null; } }
 }
 
-public enum DiffLineKind { Context, Added, Removed, Gap }
-
 /// <summary>One line of a diff: a change (with its line number in each side, -/+ of either missing) or a folded gap note.</summary>
 public sealed record DiffLine(DiffLineKind Kind, int? OldNumber, int? NewNumber, string Text);
-
-public enum ChangeKind { Modified, Added, Deleted }
 
 /// <summary>
 /// One file's change since the checkpoint, with the data to undo it (the full

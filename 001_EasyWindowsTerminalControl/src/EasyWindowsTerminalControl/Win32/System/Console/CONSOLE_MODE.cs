@@ -1,0 +1,12 @@
+#pragma warning disable CS1591, CS0169, CS8981, IDE1006
+#pragma warning disable CA1069 // Enums values should not be duplicated
+#pragma warning restore CA1069 // Enums values should not be duplicated
+#nullable enable
+namespace Windows.Win32.System.Console
+{
+    [global::System.Flags]
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.106+a37a0b4b70")]
+    internal enum CONSOLE_MODE : uint
+    {
+    }
+}
