@@ -80,7 +80,7 @@ public sealed partial class StartViewModel : ObservableObject
     /// <summary>Re-reads the WorkspaceSession catalog (+ last folder opened).</summary>
     public void RefreshRecent()
     {
-        var raw = WorkspaceSessionStore.Recent().ToList();
+        var raw = WorkspaceSessionStore.Recent().Select(r => (Path: r.Root, ModifiedUtc: r.When)).ToList();
         var last = _settings.Current.LastProjectFolder;
         if (last is not null && Directory.Exists(last)
             && !raw.Any(r => string.Equals(Norm(r.Path), Norm(last), StringComparison.OrdinalIgnoreCase)))

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Boo.Models;
@@ -13,10 +14,10 @@ public sealed partial class Explanation : ObservableObject
     public string Layer { get; init; } = "sin-indicar";
     public string? Context { get; init; }
     public string? Decision { get; init; }
-    public string? Reasoning { get; init; }
+    public string Reasoning { get; init; } = "";
     public string? Alternatives { get; init; }
     public string? Tradeoffs { get; init; }
-    public string[]? Files { get; init; }
+    public string[] Files { get; init; } = [];
     public string? CodeSnippet { get; init; }
     public string? CodeLanguage { get; init; }
     public string? Agent { get; init; }
@@ -24,6 +25,9 @@ public sealed partial class Explanation : ObservableObject
     /// <summary>Ya vista por el desarrollador.</summary>
     [ObservableProperty]
     private bool _isRead;
+
+    /// <summary>Lo que el desarrollador ha preguntado sobre ella, con las respuestas del agente.</summary>
+    public ObservableCollection<ExplanationQuestion> Questions { get; init; } = [];
 
     /// <summary>La explicación nueva de lo que manda un agente: categoría y capa normalizadas, y el
     /// agente por el User-Agent de la petición cuando no lo dice.</summary>
@@ -37,12 +41,29 @@ public sealed partial class Explanation : ObservableObject
         Layer = Layers.Normalize(input.Layer),
         Context = input.Context,
         Decision = input.Decision,
-        Reasoning = input.Reasoning,
+        Reasoning = input.Reasoning ?? "",
         Alternatives = input.Alternatives,
         Tradeoffs = input.Tradeoffs,
-        Files = input.Files,
+        Files = input.Files ?? [],
         CodeSnippet = input.CodeSnippet,
         CodeLanguage = input.CodeLanguage,
         Agent = string.IsNullOrWhiteSpace(input.Agent) ? userAgent : input.Agent.Trim(),
     };
+}
+
+/// <summary>Una pregunta del desarrollador sobre una explicación: pendiente hasta que un agente
+/// la recoge (una sola vez) y la contesta.</summary>
+public sealed partial class ExplanationQuestion : ObservableObject
+{
+    public string Id { get; init; } = Guid.NewGuid().ToString("N")[..8];
+    public string Text { get; init; } = "";
+    public DateTime AskedAt { get; init; } = DateTime.Now;
+
+    /// <summary>Ya se le entregó a un agente: no se vuelve a entregar.</summary>
+    public bool Taken { get; set; }
+
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsAnswered))]
+    private string? _answer;
+
+    public bool IsAnswered => Answer is not null;
 }

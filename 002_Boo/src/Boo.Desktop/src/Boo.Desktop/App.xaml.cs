@@ -135,7 +135,7 @@ public partial class App
             var fileIndex = Array.IndexOf(e.Args, "--file");
             if (fileIndex >= 0 && fileIndex + 1 < e.Args.Length && File.Exists(e.Args[fileIndex + 1]))
             {
-                ws.OpenFileCommand.Execute(new FileNode(Path.GetFileName(e.Args[fileIndex + 1]), Path.GetFullPath(e.Args[fileIndex + 1]), IsDirectory: false));
+                ws.OpenFileCommand.Execute(new FileNode(Path.GetFileName(e.Args[fileIndex + 1]), Path.GetFullPath(e.Args[fileIndex + 1]), isDirectory: false));
             }
             new WorkspaceWindow(ws).Show();
         }

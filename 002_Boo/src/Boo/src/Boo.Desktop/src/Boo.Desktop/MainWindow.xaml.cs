@@ -79,8 +79,8 @@ public partial class MainWindow
             return;
         }
 
-        HeaderGhost.Mood = _vm.ServerRunning ? GhostMood.Running
-            : _vm.ServerStatus.StartsWith("Servidor parado", StringComparison.Ordinal) ? GhostMood.Error
+        HeaderGhost.Mood = _vm.ServerRunning ? GhostMood.Listening
+            : _vm.ServerStatus.StartsWith("Servidor parado", StringComparison.Ordinal) ? GhostMood.Sleeping
             : GhostMood.Idle;
     }
 
@@ -132,7 +132,7 @@ public partial class MainWindow
         {
             if (List.ItemContainerGenerator.ContainerFromItem(e) is ListBoxItem ctr)
             {
-                Motion.Enter(ctr, dy: -10);
+                Motion.Enter(ctr, fromY: -10);
             }
         }, System.Windows.Threading.DispatcherPriority.Loaded);
     }
