@@ -144,7 +144,7 @@ public sealed class Checkpoint
         return reader.ReadToEnd();
     }
 
-    private static int CountLines(string s) => s.Length == 0 ? 0 : s.Split('\n').Length;
+    private static int CountLines(string s) => s.Length == 0 ? 0 : s.Split('\n').Length - (s.EndsWith('\n') ? 1 : 0);
 
     private static byte[]? SafeRead(string f) { try { return File.ReadAllBytes(f); } catch (IOException) { return null; } }
 }
