@@ -196,6 +196,13 @@ public sealed partial class FileNode : ObservableObject
         {
             Children.Add(child);
         }
+
+        // Una carpeta cuyo único contenido es otra carpeta se funde con ella.
+        while (Children is [{ IsDirectory: true } only])
+        {
+            only.Load();
+            MergeWithOnlyChild();
+        }
     }
 
     // Hijos de una carpeta (subcarpetas primero, luego archivos, ambas alfabéticas).

@@ -57,7 +57,7 @@ public sealed class McpServerTests : IAsyncLifetime
         Assert.Contains("Norma de prueba", client.ServerInstructions);
         var tools = (await client.ListToolsAsync()).Select(t => t.Name).ToList();
         Assert.Subset(new HashSet<string>(tools),
-            new HashSet<string> { "explain_decision", "get_pending_questions", "answer_question", "get_rules", "list_explanations", "approve_permission" });
+            new HashSet<string> { "explain_decision", "get_pending_questions", "answer_question", "get_rules", "list_explanations", "approve_permission", "browser_screenshot" });
 
         var rules = await client.CallToolAsync("get_rules");
         Assert.Contains("Norma de prueba", Text(rules));

@@ -1,12 +1,13 @@
 using System.Text.RegularExpressions;
 using System.Windows.Media;
+using Boo.Workspace.Completion;
 using ICSharpCode.AvalonEdit.Highlighting;
 
 namespace Boo.Workspace;
 
 /// <summary>
 /// El coloreado del editor, en colores pensados para el fondo oscuro: comentarios, textos,
-/// números y etiquetas según la familia del archivo. Sin familia conocida, texto plano (null).
+/// etiquetas y palabras clave según el lenguaje del archivo, y números. Sin familia conocida, texto plano (null).
 /// </summary>
 public static class DarkHighlighting
 {
@@ -14,6 +15,7 @@ public static class DarkHighlighting
     private static readonly HighlightingColor Literal = new() { Foreground = Color.FromRgb(0xCE, 0x91, 0x78) };
     private static readonly HighlightingColor Number = new() { Foreground = Color.FromRgb(0xB5, 0xCE, 0xA8) };
     private static readonly HighlightingColor Tag = new() { Foreground = Color.FromRgb(0x56, 0x9C, 0xD6) };
+    private static readonly HighlightingColor Keyword = new() { Foreground = Color.FromRgb(0xC5, 0x86, 0xC0), Bold = true };
 
     private const string Strings = @"""(?:\\.|[^""\\\n])*""|'(?:\\.|[^'\\\n])*'";
     private const string Numbers = @"\b\d+(?:\.\d+)?\b";
@@ -38,6 +40,8 @@ public static class DarkHighlighting
         definition.MainRuleSet.Rules.Add(Rule(f.Comment, Comment));
         definition.MainRuleSet.Rules.Add(Rule(Strings, Literal));
         if (f.Tag is { } tag) definition.MainRuleSet.Rules.Add(Rule(tag, Tag));
+        if (LanguageInfo.For(path) is { Keywords.Count: > 0 } lang)
+            definition.MainRuleSet.Rules.Add(Rule($@"\b(?:{string.Join('|', lang.Keywords.Select(Regex.Escape))})\b", Keyword));
         definition.MainRuleSet.Rules.Add(Rule(Numbers, Number));
         return definition;
     }

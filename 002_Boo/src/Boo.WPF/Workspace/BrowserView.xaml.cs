@@ -1,4 +1,3 @@
-using Boo.Launching;
 using Boo.Services;
 using Microsoft.Web.WebView2.Core;
 using System.Diagnostics;

@@ -10,7 +10,7 @@ namespace Boo.Server;
 
 /// <summary>
 /// El servidor local de Boo en <c>localhost:{Port}</c>: MCP (HTTP streamable) en <c>/mcp</c> con las
-/// herramientas de los agentes, y la API HTTP que explica <see cref="AgentInstructions.HttpApiHelp"/>,
+/// herramientas de los agentes (explicaciones, permisos y navegador), y la API HTTP que explica <see cref="AgentInstructions.HttpApiHelp"/>,
 /// que hace lo mismo para quien no tiene las herramientas cargadas.
 /// </summary>
 public sealed class McpServerHost : IAsyncDisposable
@@ -32,7 +32,8 @@ public sealed class McpServerHost : IAsyncDisposable
             })
             .WithHttpTransport(o => o.Stateless = true)
             .WithTools<ExplanationTools>()
-            .WithTools<PermissionTools>();
+            .WithTools<PermissionTools>()
+            .WithTools<BrowserTools>();
 
         var app = builder.Build();
         app.MapMcp("/mcp");
