@@ -1,6 +1,12 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
+using Boo.Ai;
+using Boo.Controls;
+using Boo.Services;
 using Boo.Workspace.Completion;
 using Boo.Workspace.Lsp;
 
@@ -8,8 +14,8 @@ namespace Boo.Workspace;
 
 /// <summary>
 /// La ventana del centro de operaciones de un proyecto, una por carpeta: el árbol, las pestañas con
-/// el editor (marcas de cambios y autocompletado), y los sitios del chat, las herramientas, el
-/// navegador y el registro de los agentes.
+/// el editor (marcas de cambios y autocompletado), el chat con los agentes, las herramientas, el
+/// navegador y, abajo, el registro de lo que ejecutan los agentes y lo que hace cada uno.
 /// </summary>
 public partial class WorkspaceWindow : Window
 {
@@ -18,6 +24,11 @@ public partial class WorkspaceWindow : Window
     private readonly ChangeMarks _marks;
     private readonly CompletionController _completion;
     private readonly HashSet<string> _saidNoServer = [];
+    private readonly AgentMonitor _monitor = new();
+    private readonly AgentLogView _log = new();
+    private readonly TerminalSession _logSession;
+    private readonly TerminalSession _agentsSession;
+    private readonly ObservableCollection<TerminalSession> _sessions = [];
     private EditorDocument? _shown;
 
     public WorkspaceWindow(WorkspaceViewModel vm)
@@ -37,12 +48,32 @@ public partial class WorkspaceWindow : Window
         {
             if (e.PropertyName == nameof(WorkspaceViewModel.ActiveDocument)) ShowDocument(vm.ActiveDocument);
         };
+
+        _logSession = new TerminalSession("Registro de la IA", vm.Root, _log, isReadOnly: true);
+        _agentsSession = new TerminalSession("Agentes", vm.Root, new AgentsView(_monitor), isReadOnly: true);
+        LogHost.ItemsSource = _sessions;
+        AgentsButton.DataContext = _monitor;
+        vm.TurnStarted += (provider, text) =>
+        {
+            _monitor.StartTurn(provider, text);
+            _log.AddTurnHeader($"{provider} · {DateTime.Now:HH:mm}");
+        };
+        vm.TurnEnded += stopped => _monitor.EndTurn(stopped);
+        vm.SaidLive += _monitor.UserSaidLive;
+        vm.TurnEvent += OnTurnEvent;
+        vm.Messages.CollectionChanged += (_, _) =>
+            Dispatcher.BeginInvoke(ChatScroll.ScrollToEnd, System.Windows.Threading.DispatcherPriority.Background);
+
+        Loaded += async (_, _) => await vm.LoadProvidersAsync();
         Activated += (_, _) => vm.ReloadChangedFiles();
+        Closing += (_, _) => vm.SaveConversation();
         Closed += async (_, _) => await _lsp.DisposeAsync();
         ShowDocument(vm.ActiveDocument);
     }
 
     private void Say(string text) => StatusText.Text = text;
+
+    // =================================================================== editor
 
     /// <summary>Pone la pestaña activa en el editor (o en la vista de diff).</summary>
     private void ShowDocument(EditorDocument? doc)
@@ -93,6 +124,8 @@ public partial class WorkspaceWindow : Window
         Dispatcher.BeginInvoke(() => Editor.ScrollToLine(Math.Clamp(line, 1, lines)), System.Windows.Threading.DispatcherPriority.Loaded);
     }
 
+    // =================================================================== navegador y herramientas
+
     private void Browser_Click(object sender, RoutedEventArgs e) => OpenBrowser();
 
     /// <summary>Muestra el navegador del proyecto, con esa dirección si se da.</summary>
@@ -112,4 +145,102 @@ public partial class WorkspaceWindow : Window
     }
 
     public void HideTools() => ToolsHost.Visibility = Visibility.Collapsed;
+
+    /// <summary>Una herramienta de tipo chat: su encargo va al chat del proyecto.</summary>
+    public void RunTool(string title, string prompt, bool readOnly)
+    {
+        HideTools();
+        _ = _vm.RunToolAsync(title, prompt, readOnly);
+    }
+
+    // =================================================================== chat
+
+    private void OnTurnEvent(AgentEvent e)
+    {
+        _monitor.Handle(e);
+        switch (e)
+        {
+            case CommandStartedEvent c:
+                ShowLog(_logSession, select: false);
+                _log.AddCommand(c.Command, c.Description, c.Background);
+                break;
+            case CommandOutputEvent o:
+                _log.AddOutput(o.Output, o.IsError);
+                break;
+            default:
+                return;
+        }
+        if (LogHost.SelectedItem != _logSession) _logSession.HasNews = true;
+    }
+
+    private void ShowLog(TerminalSession session, bool select)
+    {
+        if (!_sessions.Contains(session)) _sessions.Add(session);
+        LogHost.Visibility = Visibility.Visible;
+        if (select || LogHost.SelectedItem is null) LogHost.SelectedItem = session;
+        session.HasNews = false;
+    }
+
+    private void AgentsButton_Click(object sender, RoutedEventArgs e) => ShowLog(_agentsSession, select: true);
+
+    private void CloseLog_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is TerminalSession session) _sessions.Remove(session);
+        if (_sessions.Count == 0) LogHost.Visibility = Visibility.Collapsed;
+    }
+
+    private void InputBox_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter && Keyboard.Modifiers == ModifierKeys.None)
+        {
+            e.Handled = true;
+            _vm.SendCommand.Execute(null);
+        }
+        else if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control && Clipboard.ContainsImage() && Clipboard.GetImage() is { } image)
+        {
+            e.Handled = true;
+            _vm.Images.Add(Attachments.SaveClipboardImage(image));
+        }
+    }
+
+    private void Attach_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog
+        {
+            Title = "Adjuntar imágenes",
+            Filter = "Imágenes|*.png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp",
+            Multiselect = true,
+        };
+        if (dialog.ShowDialog() != true) return;
+        foreach (var file in dialog.FileNames.Where(Attachments.IsImage))
+        {
+            try { _vm.Images.Add(Attachments.Import(file)); }
+            catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException) { Say(ex.Message); }
+        }
+    }
+
+    private void Slash_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if ((sender as ListBox)?.SelectedItem is not SlashCommand command) return;
+        _vm.Input = command.Display;
+        InputBox.Focus();
+        InputBox.CaretIndex = InputBox.Text.Length;
+    }
+
+    private void History_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if ((sender as ListBox)?.SelectedItem is HistoryItem item) _vm.OpenConversationCommand.Execute(item);
+    }
+
+    /// <summary>La respuesta de <c>/usage</c> se pinta con sus medidores, no como texto.</summary>
+    private void Usage_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is not FlowDocumentScrollViewer viewer || viewer.DataContext is not ChatMessage { Role: ChatRole.Assistant } m
+            || !UsageReport.Looks(m.Text)) return;
+        var document = new FlowDocument { PagePadding = new Thickness(0) };
+        document.Blocks.AddRange(UsageReport.Build(m.Text, 13).ToList());
+        viewer.Document = document;
+        viewer.Visibility = Visibility.Visible;
+        if (viewer.Parent is Panel { Children: [UIElement body, ..] }) body.Visibility = Visibility.Collapsed;
+    }
 }
