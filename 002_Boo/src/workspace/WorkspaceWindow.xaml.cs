@@ -29,6 +29,7 @@ public partial class WorkspaceWindow : Window
     private readonly TerminalSession _logSession;
     private readonly TerminalSession _agentsSession;
     private readonly ObservableCollection<TerminalSession> _sessions = [];
+    private readonly TerminalSession _processesSession;
     private EditorDocument? _shown;
 
     public WorkspaceWindow(WorkspaceViewModel vm)
@@ -51,7 +52,12 @@ public partial class WorkspaceWindow : Window
 
         _logSession = new TerminalSession("Registro de la IA", vm.Root, _log, isReadOnly: true);
         _agentsSession = new TerminalSession("Agentes", vm.Root, new AgentsView(_monitor), isReadOnly: true);
+        var processes = (FrameworkElement)FindResource("ProcessesPanel");
+        processes.DataContext = vm;
+        _processesSession = new TerminalSession("Procesos", vm.Root, processes, isReadOnly: true);
         LogHost.ItemsSource = _sessions;
+        ToolsHost.Attach(vm, this);
+        BackgroundProcesses.Changed += OnBackgroundChanged;
         AgentsButton.DataContext = _monitor;
         vm.TurnStarted += (provider, text) =>
         {
@@ -67,7 +73,11 @@ public partial class WorkspaceWindow : Window
         Loaded += async (_, _) => await vm.LoadProvidersAsync();
         Activated += (_, _) => vm.ReloadChangedFiles();
         Closing += (_, _) => vm.SaveConversation();
-        Closed += async (_, _) => await _lsp.DisposeAsync();
+        Closed += async (_, _) =>
+        {
+            BackgroundProcesses.Changed -= OnBackgroundChanged;
+            await _lsp.DisposeAsync();
+        };
         ShowDocument(vm.ActiveDocument);
     }
 
@@ -145,6 +155,40 @@ public partial class WorkspaceWindow : Window
     }
 
     public void HideTools() => ToolsHost.Visibility = Visibility.Collapsed;
+
+    private void Tools_Click(object sender, RoutedEventArgs e)
+    {
+        HideBrowser();
+        ToolsHost.Visibility = Visibility.Visible;
+    }
+
+    private void CliAgents_Click(object sender, RoutedEventArgs e)
+    {
+        new Views.CliAgentsWindow(_vm.Settings) { Owner = this }.ShowDialog();
+        _ = _vm.LoadProvidersAsync();                  // lo que se instaló o se configuró aparece en el menú
+    }
+
+    /// <summary>Los límites de la suscripción de Claude, leídos con su propio <c>/usage</c>.</summary>
+    private async void Usage_Click(object sender, RoutedEventArgs e)
+    {
+        Say("Consultando el uso de Claude…");
+        var limits = await ClaudeUsage.FetchAsync();
+        Say(limits is null ? "No se pudo leer el uso de Claude (¿has iniciado sesión?)."
+            : string.Join(" · ", limits.Select(l => $"{l.Label}: {l.Percent} %" + (l.Resets is { } r ? $" (se renueva {r})" : ""))));
+    }
+
+    // =================================================================== procesos en segundo plano
+
+    private async void Processes_Click(object sender, RoutedEventArgs e)
+    {
+        ShowLog(_processesSession, select: true);
+        await _vm.RefreshBackgroundAsync();
+    }
+
+    private async void RefreshProcesses_Click(object sender, RoutedEventArgs e) => await _vm.RefreshBackgroundAsync();
+
+    /// <summary>Un trabajo empezó o terminó: la lista se pone al día.</summary>
+    private void OnBackgroundChanged() => Dispatcher.InvokeAsync(_vm.RefreshBackgroundAsync);
 
     /// <summary>Una herramienta de tipo chat: su encargo va al chat del proyecto.</summary>
     public void RunTool(string title, string prompt, bool readOnly)
