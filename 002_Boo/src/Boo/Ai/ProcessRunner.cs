@@ -129,7 +129,7 @@ public static class ProcessRunner
             await input;
             while (!process.HasExited)
             {
-                await Task.Delay(TimeSpan.FromSeconds(3), CancellationToken.None);
+                await Task.WhenAny(process.WaitForExitAsync(CancellationToken.None), Task.Delay(TimeSpan.FromSeconds(3)));
                 if (!process.HasExited && answeredEnough()) Kill(process);
             }
         }, CancellationToken.None);
