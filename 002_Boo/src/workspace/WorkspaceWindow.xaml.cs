@@ -123,6 +123,11 @@ public partial class WorkspaceWindow : Window
         if (Files.SelectedItem is FileNode node) _vm.OpenFileCommand.Execute(node);
     }
 
+    private void SearchResults_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (SearchResults.SelectedItem is FileSearchHit hit) _vm.OpenFileCommand.Execute(hit.Node);
+    }
+
     /// <summary>Abre el archivo y lleva el cursor a esa línea (la última si se pasa de largo).</summary>
     public void OpenFileAt(string path, int line)
     {
