@@ -4,6 +4,7 @@ using Boo.Services;
 namespace Boo.Tests;
 
 /// <summary>Un CLI falso en el PATH. Todas las pruebas que tocan el PATH van en esta clase: xunit las corre una tras otra.</summary>
+[Collection(PathCollection.Name)]
 public sealed class GenericCliProviderTests : IDisposable
 {
     readonly string _dir = Temp.Folder();

@@ -7,6 +7,7 @@ namespace Boo.Tests;
 /// Un servidor de lenguaje falso (python3) en el PATH con el nombre de Pyright. Todas las pruebas que
 /// tocan el PATH van en esta clase: xunit las corre una tras otra.
 /// </summary>
+[Collection(PathCollection.Name)]
 public sealed class LspTests : IDisposable
 {
     // Contesta initialize (tras pedir workspace/configuration: si el cliente no contesta una respuesta por
