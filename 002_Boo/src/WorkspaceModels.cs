@@ -402,11 +402,12 @@ public sealed partial class EditorDocument : ObservableObject
 
         File.WriteAllText(FullPath, Document.Text, _encoding);
         IsDirty = false;
+        Hint = null;
         _loadedWriteTime = File.GetLastWriteTimeUtc(FullPath);
     }
 
-    public bool ChangedOnDisk => File.Exists(FullPath)
-                                 && File.GetLastWriteTimeUtc(FullPath) != _loadedWriteTime;
+    public bool ChangedOnDisk => !File.Exists(FullPath)
+                                 || File.GetLastWriteTimeUtc(FullPath) != _loadedWriteTime;
 
     private DateTime _loadedWriteTime;
     private bool _suppressDirty;

@@ -1,3 +1,6 @@
+using System.Runtime.CompilerServices;
+using Boo.Services;
+using Boo.Workspace;
 using Boo.Workspace.Completion;
 
 namespace Boo.Tests;
@@ -41,7 +44,7 @@ public sealed class CompletionWordsTests
         Put(root, "a.py", "def calcular(precio):\n    return precio + iva");
         Put(root, "sub/b.py", "class Carrito: pass");
 
-        Assert.Equal(["Carrito", "calcular", "iva", "precio"], await Words(new ProjectWords(root), Python));
+        Assert.Equal(["Carrito", "calcular", "iva", "precio"], await Words(new ProjectWords([root]), Python));
     }
 
     [Fact]
@@ -55,7 +58,20 @@ public sealed class CompletionWordsTests
         Put(root, "bin/e.ts", "let compilado = 5");
         Put(root, "enorme.ts", "let gigante = 6;" + new string(' ', 1_000_001));
 
-        Assert.Equal(["desdeJs", "desdeTs"], await Words(new ProjectWords(root), LanguageInfo.For("x.ts")!));
+        Assert.Equal(["desdeJs", "desdeTs"], await Words(new ProjectWords([root]), LanguageInfo.For("x.ts")!));
+    }
+
+    [Fact]
+    public async Task InASpaceTheWordsComeFromItsProjects()
+    {
+        var parent = Temp.Folder();
+        var api = Directory.CreateDirectory(Path.Combine(parent, "api")).FullName;
+        Put(api, "pagos.py", "def cobrar(importe): pass");
+        var space = new WorkspaceViewModel(ProjectSpace.Create("tienda", parent, [api], new AppSettings()), new SettingsStore(Temp.Folder()),
+            (ExplanationStore)RuntimeHelpers.GetUninitializedObject(typeof(ExplanationStore)));
+
+        // Como la ventana del espacio: su carpeta solo guarda boo-espacio.json.
+        Assert.Equal(["cobrar", "importe"], await Words(new ProjectWords([.. space.AllRoots]), Python));
     }
 
     [Fact]

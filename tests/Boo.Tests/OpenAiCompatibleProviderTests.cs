@@ -121,6 +121,21 @@ public sealed class OpenAiCompatibleProviderTests : IDisposable
     }
 
     [Fact]
+    public async Task AttachedImagesGoToTheModelAsPartsOfTheUserMessage()
+    {
+        var image = Path.Combine(_dir, "captura.png");
+        File.WriteAllBytes(image, [1, 2, 3]);
+
+        await Provider().RunTurnAsync(new TurnRequest(_dir, "demo", "¿Qué ves?", PermissionMode.Edit, Images: [image]),
+            new Collect(), CancellationToken.None);
+
+        var parts = _requests[0]["messages"]!.AsArray()[^1]!["content"]!.AsArray();
+        Assert.Equal(["text", "image_url"], parts.Select(p => (string?)p!["type"]));
+        Assert.Equal("¿Qué ves?", (string?)parts[0]!["text"]);
+        Assert.Equal("data:image/png;base64,AQID", (string?)parts[1]!["image_url"]!["url"]);
+    }
+
+    [Fact]
     public async Task AnAmbiguousEditAndAPathOutsideTheFolderAreRefusedAndTheModelIsTold()
     {
         var file = Path.Combine(_dir, "a.txt");

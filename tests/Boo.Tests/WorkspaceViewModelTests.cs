@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using Boo.Ai;
 using Boo.Services;
 using Boo.Workspace;
 
@@ -44,6 +45,21 @@ public sealed class WorkspaceViewModelTests
         Assert.Equal(projects, vm.ExtraFolders);
         Assert.Equal([root, .. projects], vm.AllRoots);
         Assert.Equal(["api|p0", "web|p1"], vm.Tree.Where(n => n.IsExtraRoot).Select(n => $"{n.Name}|{n.ProjectTint}"));
+    }
+
+    [Fact]
+    public async Task TheLastCommitsTextKeepsWhetherTheFileEndsWithANewline()
+    {
+        var root = Temp.Folder();
+        File.WriteAllText(Path.Combine(root, "sin.txt"), "uno\ndos");
+        File.WriteAllText(Path.Combine(root, "con.txt"), "uno\ndos\n");
+        var git = ProcessRunner.FindOnPath("git")!;
+        foreach (string[] args in new[] { ["init", "-q"], ["add", "."], new[] { "-c", "user.name=t", "-c", "user.email=t@t", "commit", "-qm", "base" } })
+            Assert.Equal(0, (await ProcessRunner.RunAsync(git, args, root, "", _ => { }, CancellationToken.None)).Code);
+
+        Assert.Equal("uno\ndos", await WorkspaceViewModel.HeadTextAsync(Path.Combine(root, "sin.txt")));
+        Assert.Equal("uno\ndos\n", await WorkspaceViewModel.HeadTextAsync(Path.Combine(root, "con.txt")));
+        Assert.Null(await WorkspaceViewModel.HeadTextAsync(Path.Combine(Temp.Folder(), "fuera.txt")));
     }
 
     [Fact]

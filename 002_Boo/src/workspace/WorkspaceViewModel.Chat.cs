@@ -71,7 +71,7 @@ public sealed partial class WorkspaceViewModel : IPermissionHost
 
     /// <summary>El agente elegido en el menú del chat.</summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsClaudeCode), nameof(Models), nameof(Efforts), nameof(Modes), nameof(SlashSuggestions))]
+    [NotifyPropertyChangedFor(nameof(IsClaudeCode), nameof(SlashSuggestions), nameof(EffortBars))]
     private ProviderOption? _selectedProvider;
 
     public bool IsClaudeCode => SelectedProvider?.Name == "Claude Code";
@@ -116,6 +116,8 @@ public sealed partial class WorkspaceViewModel : IPermissionHost
 
     partial void OnSelectedProviderChanged(ProviderOption? value)
     {
+        // Las listas antes que lo elegido: un ComboBox no selecciona lo que su lista aún no tiene.
+        foreach (var list in new[] { nameof(Models), nameof(Efforts), nameof(Modes) }) OnPropertyChanged(list);
         SelectedModel = Models.FirstOrDefault();
         SelectedEffort = Efforts.FirstOrDefault(e => e.Key == "medium");
         if (!Modes.Contains(SelectedMode)) SelectedMode = EditMode;
@@ -124,17 +126,24 @@ public sealed partial class WorkspaceViewModel : IPermissionHost
             _provider.LoadState(state);
     }
 
-    /// <summary>Busca los agentes y elige el de la conversación abierta (o el primero).</summary>
+    /// <summary>Busca los agentes y se queda con el elegido si sigue (con su modelo y su esfuerzo); si no, el de la
+    /// conversación abierta o el primero.</summary>
     public async Task LoadProvidersAsync()
     {
         var found = await ProviderCatalog.DiscoverAsync(Settings, Store);
+        var (current, model, effort) = (SelectedProvider?.Name, SelectedModel, SelectedEffort);
         Providers.Clear();
         foreach (var p in found) Providers.Add(p);
-        SelectedProvider = found.FirstOrDefault(p => p.Name == _conversation.Provider) ?? found.FirstOrDefault();
+        SelectedProvider = found.FirstOrDefault(p => p.Name == current)
+            ?? found.FirstOrDefault(p => p.Name == _conversation.Provider) ?? found.FirstOrDefault();
+        if (current is not null && SelectedProvider?.Name == current) (SelectedModel, SelectedEffort) = (model, effort);
     }
 
-    /// <summary>Manda lo escrito: un comando de Boo, un mensaje en marcha o un turno nuevo.</summary>
-    [RelayCommand]
+    /// <summary>Llegó otra lista de comandos de Claude: el menú de «/» se rehace.</summary>
+    public void SlashCommandsChanged() => OnPropertyChanged(nameof(SlashSuggestions));
+
+    /// <summary>Manda lo escrito: un comando de Boo, un mensaje en marcha o un turno nuevo (también con un turno en marcha).</summary>
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task Send()
     {
         var text = Input.Trim();
@@ -213,6 +222,7 @@ public sealed partial class WorkspaceViewModel : IPermissionHost
         }
 
         var changes = await Task.Run(checkpoint.Compare);
+        ReloadChangedFiles();
         if (changes.Count > 0) Messages.Add(new ChangeSet(changes) { Id = ChangeStore.Save(changes) });
         Messages.Add(new TurnSummary(provider.Name, SelectedModel is { Key.Length: > 0 } m ? m.Label : "",
             (int)(DateTime.Now - started).TotalSeconds, usage.Context, usage.Fresh, usage.Written, usage.Actions,
@@ -321,15 +331,16 @@ public sealed partial class WorkspaceViewModel : IPermissionHost
     }
 
     [RelayCommand]
-    private static void RevertChange(ChangeRow? row)
+    private void RevertChange(ChangeRow? row)
     {
         if (row is null || row.IsReverted) return;
         row.Change.Revert();
         row.IsReverted = true;
+        ReloadChangedFiles();
     }
 
     [RelayCommand]
-    private static void RevertAll(ChangeSet? set)
+    private void RevertAll(ChangeSet? set)
     {
         foreach (var row in set?.Changes ?? []) RevertChange(row);
     }
@@ -373,7 +384,7 @@ public sealed partial class WorkspaceViewModel : IPermissionHost
         if (_provider is not null)
         {
             _provider.ResetConversation();
-            if (conversation.ProviderState is { } state) _provider.LoadState(state);
+            if (conversation.ProviderState is { } state && SelectedProvider?.Name == conversation.Provider) _provider.LoadState(state);
         }
         ShowHistory = false;
     }

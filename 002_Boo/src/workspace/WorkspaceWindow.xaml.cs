@@ -39,12 +39,18 @@ public partial class WorkspaceWindow : Window
         _lsp = new LspManager(vm.Root);
         _lsp.ServerFailed += (server, error) => Dispatcher.InvokeAsync(() => Say($"No se pudo arrancar {server.Name}: {error}"));
         _marks = new ChangeMarks(Editor);
-        _completion = new CompletionController(Editor, _lsp, new ProjectWords(vm.Root));
+        _completion = new CompletionController(Editor, _lsp, new ProjectWords([.. vm.AllRoots]));
         Editor.TextChanged += (_, _) =>
         {
             if (_shown is { } doc) _lsp.Changed(doc.FullPath);
         };
         Browser.Attach(vm, this);
+        vm.Documents.CollectionChanged += (_, e) =>
+        {
+            // La última pestaña de un archivo se cierra: el servidor de lenguaje lo suelta.
+            foreach (var doc in e.OldItems?.OfType<EditorDocument>() ?? [])
+                if (!doc.IsDiff && !vm.Documents.Any(d => !d.IsDiff && d.FullPath == doc.FullPath)) _ = _lsp.CloseAsync(doc.FullPath);
+        };
         vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(WorkspaceViewModel.ActiveDocument)) ShowDocument(vm.ActiveDocument);
@@ -58,7 +64,12 @@ public partial class WorkspaceWindow : Window
         LogHost.ItemsSource = _sessions;
         ToolsHost.Attach(vm, this);
         BackgroundProcesses.Changed += OnBackgroundChanged;
+        SlashCommands.Changed += OnSlashCommandsChanged;
         AgentsButton.DataContext = _monitor;
+        _monitor.Changed += () =>
+        {
+            if (LogHost.SelectedItem != _agentsSession) _agentsSession.HasNews = true;
+        };
         vm.TurnStarted += (provider, text) =>
         {
             _monitor.StartTurn(provider, text);
@@ -72,16 +83,28 @@ public partial class WorkspaceWindow : Window
 
         Loaded += async (_, _) => await vm.LoadProvidersAsync();
         Activated += (_, _) => vm.ReloadChangedFiles();
-        Closing += (_, _) => vm.SaveConversation();
+        Closing += (_, _) =>
+        {
+            // Sin ventana no sigue trabajando ni esperando permisos: lo que esperaba en la cola no se manda.
+            vm.Queue.Clear();
+            if (vm.IsBusy) vm.StopCommand.Execute(null);
+            vm.SaveConversation();
+        };
         Closed += async (_, _) =>
         {
             BackgroundProcesses.Changed -= OnBackgroundChanged;
+            SlashCommands.Changed -= OnSlashCommandsChanged;
+            BooBrowsers.Unregister(Browser);
             await _lsp.DisposeAsync();
         };
         ShowDocument(vm.ActiveDocument);
     }
 
-    private void Say(string text) => StatusText.Text = text;
+    private void Say(string text)
+    {
+        StatusText.Text = text;
+        InstallServer.Visibility = Visibility.Collapsed;
+    }
 
     // =================================================================== editor
 
@@ -110,7 +133,30 @@ public partial class WorkspaceWindow : Window
         if (lang is null || _lsp.IsOpen(doc.FullPath)) return;
         if (_lsp.IsInstalled(lang)) _ = _lsp.OpenAsync(doc.FullPath, lang, () => doc.Document!.Text);
         else if (LanguageServers.For(lang.Id) is { } server && _saidNoServer.Add(server.Name))
+        {
             Say($"Sin {server.Name} para {lang.Name}: se completan las palabras del archivo y del proyecto.");
+            InstallServer.Tag = server;
+            InstallServer.Visibility = Visibility.Visible;
+        }
+    }
+
+    /// <summary>Instala el servidor que falta en una terminal, como los agentes; al cerrarla, el archivo vuelve a buscarlo.</summary>
+    private async void InstallServer_Click(object sender, RoutedEventArgs e)
+    {
+        if (InstallServer.Tag is not LanguageServer server) return;
+        Say($"Instalando {server.Name} en la terminal…");
+        try
+        {
+            await AgentInstaller.RunInTerminalAsync("Instalar " + server.Name, LanguageServers.InstallScript(server));
+        }
+        catch (Exception ex)
+        {
+            Say("No se pudo abrir la terminal: " + ex.Message);
+            return;
+        }
+        Say("");
+        _saidNoServer.Remove(server.Name);
+        ShowDocument(_shown);
     }
 
     private void OnShownChanged(object? sender, PropertyChangedEventArgs e)
@@ -195,6 +241,9 @@ public partial class WorkspaceWindow : Window
     /// <summary>Un trabajo empezó o terminó: la lista se pone al día.</summary>
     private void OnBackgroundChanged() => Dispatcher.InvokeAsync(_vm.RefreshBackgroundAsync);
 
+    /// <summary>Claude trajo otra lista de comandos (desde su hilo).</summary>
+    private void OnSlashCommandsChanged() => Dispatcher.InvokeAsync(_vm.SlashCommandsChanged);
+
     /// <summary>Una herramienta de tipo chat: su encargo va al chat del proyecto.</summary>
     public void RunTool(string title, string prompt, bool readOnly)
     {
@@ -212,6 +261,11 @@ public partial class WorkspaceWindow : Window
             case CommandStartedEvent c:
                 ShowLog(_logSession, select: false);
                 _log.AddCommand(c.Command, c.Description, c.Background);
+                if (c.Background && _vm.Settings.Current.BrowserAutoOpen)
+                {
+                    OpenBrowser();
+                    _ = Browser.OpenStartedAsync();
+                }
                 break;
             case CommandOutputEvent o:
                 _log.AddOutput(o.Output, o.IsError);

@@ -400,8 +400,8 @@ public class TextView : FrameworkElement, IScrollInfo
         dc.DrawText(ft, new Point(firstCol * _charWidth - _offset.X, vl.VisualTop - _offset.Y));
     }
 
-    /// <summary>Which rule colours each character: every rule's Regex run over the whole text,
-    /// the first rule to claim a character keeping it. Worked out once per text and highlighting.</summary>
+    /// <summary>Which rule colours each character: from each position the earliest match of any rule
+    /// wins (the first rule on a tie) and the scan goes on after it. Worked out once per text and highlighting.</summary>
     private byte[]? Claims()
     {
         var definition = Highlighting;
@@ -410,10 +410,20 @@ public class TextView : FrameworkElement, IScrollInfo
         if (ReferenceEquals(text, _claimsOf) && definition == _claimsBy) return _claims;
         var claims = new byte[text.Length];
         var rules = definition.MainRuleSet.Rules;
-        for (int r = 0; r < Math.Min(rules.Count, 255); r++)
-            foreach (Match m in rules[r].Regex.Matches(text))
-                for (int i = m.Index; i < m.Index + m.Length; i++)
-                    if (claims[i] == 0) claims[i] = (byte)(r + 1);
+        var next = rules.Take(255).Select(rule => rule.Regex.Match(text)).ToArray();   // each rule's next match
+        for (int at = 0; at <= text.Length;)
+        {
+            int best = -1;
+            for (int r = 0; r < next.Length; r++)
+            {
+                if (next[r].Success && next[r].Index < at) next[r] = rules[r].Regex.Match(text, at);
+                if (next[r].Success && (best < 0 || next[r].Index < next[best].Index)) best = r;
+            }
+            if (best < 0) break;
+            var m = next[best];
+            for (int i = m.Index; i < m.Index + m.Length; i++) claims[i] = (byte)(best + 1);
+            at = m.Index + Math.Max(m.Length, 1);
+        }
         (_claimsOf, _claimsBy, _claims) = (text, definition, claims);
         return claims;
     }

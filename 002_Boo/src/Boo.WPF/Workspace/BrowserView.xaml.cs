@@ -459,6 +459,7 @@ public partial class BrowserView : UserControl
 
    void RefreshSuggestions()
    {
+      _ = _vm.RefreshBackgroundAsync();   // la lista se pone al día sola al llegar (CollectionChanged)
       ServiceList.ItemsSource = _vm.BackgroundItems;
       NoServers.Visibility = _vm.BackgroundItems.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
       AutoOpenCheck.IsChecked = _vm.Settings.Current.BrowserAutoOpen;

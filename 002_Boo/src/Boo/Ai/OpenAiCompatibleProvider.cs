@@ -45,7 +45,13 @@ public sealed class OpenAiCompatibleProvider(string name, string baseUrl, string
     {
         DateTime started = DateTime.Now;
         long context = 0, fresh = 0, written = 0;
-        _messages.Add(new JsonObject { ["role"] = "user", ["content"] = req.Prompt });
+        _messages.Add(new JsonObject
+        {
+            ["role"] = "user",
+            // Con imágenes, el texto y cada imagen van como partes del mensaje.
+            ["content"] = req.ImageList.Count == 0 ? req.Prompt : new JsonArray([new JsonObject { ["type"] = "text", ["text"] = req.Prompt },
+                .. req.ImageList.Select(p => new JsonObject { ["type"] = "image_url", ["image_url"] = new JsonObject { ["url"] = Attachments.ToDataUri(p) } })]),
+        });
         try
         {
             for (int round = 0; ; round++)

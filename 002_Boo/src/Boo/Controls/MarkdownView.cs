@@ -2,6 +2,8 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
 
 namespace Boo.Controls;
 
@@ -25,6 +27,14 @@ public sealed partial class MarkdownView : FlowDocumentScrollViewer
         VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
         SetResourceReference(ForegroundProperty, "Text");
         Render();
+    }
+
+    /// <summary>Sin barra propia, la rueda es del ScrollViewer de fuera: se le pasa a quien la contiene.</summary>
+    protected override void OnPreviewMouseWheel(MouseWheelEventArgs e)
+    {
+        e.Handled = true;
+        (VisualTreeHelper.GetParent(this) as UIElement)?.RaiseEvent(
+            new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = MouseWheelEvent, Source = this });
     }
 
     [GeneratedRegex(@"^(#{1,6})\s+(.*)$")]

@@ -55,6 +55,7 @@ public partial class App
         // Título y barra de las ventanas en el negro de Boo
         EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent, new RoutedEventHandler(ApplyDarkChrome));
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Boo");
+        Directory.CreateDirectory(folder);   // en una máquina donde Boo nunca corrió, --connect escribe aquí su log
         var settings = new SettingsStore(folder);
         var firstRun = settings.IsFirstRun;
         settings.Load();

@@ -4,10 +4,10 @@ using System.Text.RegularExpressions;
 namespace Boo.Workspace.Completion;
 
 /// <summary>
-/// Las palabras (identificadores) del proyecto, por familia de lenguaje: lo que el autocompletado
+/// Las palabras (identificadores) del proyecto (o de los proyectos de un espacio), por familia de lenguaje: lo que el autocompletado
 /// ofrece sin servidor de lenguaje. Se leen una vez, en segundo plano, la primera vez que se piden.
 /// </summary>
-public sealed partial class ProjectWords(string root)
+public sealed partial class ProjectWords(IReadOnlyList<string> roots)
 {
     private const int MaxFiles = 3000;
     private const long MaxBytes = 1_000_000;
@@ -34,7 +34,7 @@ public sealed partial class ProjectWords(string root)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var keywords = lang.Keywords.ToHashSet(StringComparer.Ordinal);
         var words = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var file in ProjectFiles.Enumerate(root).Where(f => extensions.Contains(Path.GetExtension(f))).Take(MaxFiles))
+        foreach (var file in roots.SelectMany(ProjectFiles.Enumerate).Where(f => extensions.Contains(Path.GetExtension(f))).Take(MaxFiles))
         {
             try
             {
