@@ -83,6 +83,8 @@ public sealed class CompletionWordsTests
                 void Uno(int numero, string texto) {
                     var total = numero + 1;
                     if (total > 0) { int dentro = 2; }
+                    var persona = new Persona() { Edad = total };
+                    Action hecho = () => { };
                     /*aquí*/
                     var despues = 3;
                 }
@@ -93,9 +95,9 @@ public sealed class CompletionWordsTests
         var full = DocumentSymbols.At(text, CSharp, caret);
         var typing = DocumentSymbols.At(text[..caret], CSharp, caret);   // aún sin cerrar las llaves
 
-        Assert.Equal(["numero", "texto", "total"], full.Visible);
+        Assert.Equal(["numero", "texto", "total", "persona", "hecho"], full.Visible);
         Assert.Equal(["ajeno", "dentro", "despues", "otro"], full.Hidden.Order());
-        Assert.Equal(["numero", "texto", "total"], typing.Visible);
+        Assert.Equal(["numero", "texto", "total", "persona", "hecho"], typing.Visible);
         Assert.Equal(["ajeno", "dentro", "otro"], typing.Hidden.Order());
     }
 

@@ -175,6 +175,18 @@ public sealed class LspTests : IDisposable
     }
 
     [Fact]
+    public async Task AServerThatDoesNotAnswerInitializeIsNotLeftRunning()
+    {
+        var exe = Script("#!/bin/sh\necho $$ > pid\nexec cat > /dev/null");
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => LspClient.StartAsync("Pyright", exe, [], _root, cts.Token));
+
+        var pid = File.ReadAllText(Path.Combine(_root, "pid")).Trim();
+        await Until(() => !Directory.Exists("/proc/" + pid));
+    }
+
+    [Fact]
     public async Task ADeadServerIsStartedAgain()
     {
         Script(Server);

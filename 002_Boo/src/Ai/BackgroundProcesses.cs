@@ -201,16 +201,17 @@ public static class BackgroundProcesses
     }
 
     /// <summary>Kill one listed agent (pid) and anything still running under it, then deregister
-    /// it and the project's tracked jobs that have nothing left running under them.</summary>
+    /// it and the tracked jobs it ran under that have nothing left running under them.</summary>
     public static void StopOne(int pid, string root)
     {
-        try { Process.GetProcessById(pid).Kill(entireProcessTree: true); } catch { }
+        var before = ProcessTable();
+        try { using var target = Process.GetProcessById(pid); target.Kill(entireProcessTree: true); } catch { }
         var all = ProcessTable();
         foreach (var proc in Agents(root))
         {
             int p;
             try { p = proc.Id; } catch { continue; }
-            if (p != pid && Descendants(p, all).Any(d => !IsConsoleHost(d))) continue;
+            if (p != pid && (Descendants(p, before).All(d => d.Pid != pid) || Descendants(p, all).Any(d => !IsConsoleHost(d)))) continue;
             try { if (!proc.HasExited) proc.Kill(entireProcessTree: true); } catch { }
             Remove(proc);
         }
@@ -228,7 +229,8 @@ public static class BackgroundProcesses
         {
             using var s = new ManagementObjectSearcher(
                 "SELECT ProcessId, ParentProcessId, Name, CommandLine, CreationDate, ExecutablePath FROM Win32_Process");
-            foreach (ManagementBaseObject o in s.Get())
+            using var found = s.Get();
+            foreach (ManagementBaseObject o in found)
                 using (o)
                 {
                     var pid = Convert.ToInt32(o["ProcessId"]);

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Boo.Services;
 
 namespace Boo.Workspace.Lsp;
 
@@ -84,22 +85,29 @@ public sealed class LspManager : IAsyncDisposable
 
         _ = Task.Delay(250, cts.Token).ContinueWith(t =>
         {
-            if (t.IsCanceled) return;
             // Numbered here, on a background thread, but only after the quiet period — and never
-            // if another change superseded this one while it was waiting.
-            state.Version++;
-            state.Client.DidChangeAsync(path, state.Version, snapshot);
-        }, TaskScheduler.Default);
+            // if another change or a flush superseded this one, even while it was waking up.
+            lock (state)
+            {
+                if (cts.IsCancellationRequested) return Task.CompletedTask;
+                return state.Client.DidChangeAsync(path, ++state.Version, snapshot);
+            }
+        }, TaskScheduler.Default).Unwrap().ContinueWith(t => BooLog.Error("enviar un cambio al servidor de lenguaje", t.Exception!),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     /// <summary>Send any pending change right away, before asking for completions.</summary>
     public async Task FlushAsync(string path)
     {
         if (!_docs.TryGetValue(path, out var state) || state.PendingChange is null) return;
-        state.PendingChange.Cancel();
-        state.PendingChange = null;
-        state.Version++;
-        await state.Client.DidChangeAsync(path, state.Version, state.GetText());
+        Task send;
+        lock (state)
+        {
+            state.PendingChange.Cancel();
+            state.PendingChange = null;
+            send = state.Client.DidChangeAsync(path, ++state.Version, state.GetText());
+        }
+        await send;
     }
 
     public async Task CloseAsync(string path)
@@ -112,7 +120,7 @@ public sealed class LspManager : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         foreach (var task in _clients.Values)
-            if (task.IsCompletedSuccessfully && task.Result is { } client)
+            if (await task is { } client)   // one still starting is waited for: StartAsync never throws
                 await client.DisposeAsync();
         _clients.Clear();
     }

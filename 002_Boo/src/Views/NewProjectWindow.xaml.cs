@@ -35,8 +35,7 @@ public partial class NewProjectWindow : Window
                 item.ToolTip = t.Requires == "npm" ? "Necesita Node.js (npm)" : $"Necesita {t.Requires}";
             _items.Add(item);
         }
-        ShowTemplates();
-        Templates.SelectedIndex = 0;
+        ShowTemplates();   // ya deja elegida la primera plantilla que se puede usar
 
         var hasGit = Ai.ProcessRunner.FindOnPath("git") is not null;
         GitCheck.IsEnabled = hasGit;

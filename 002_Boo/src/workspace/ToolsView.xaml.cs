@@ -294,7 +294,7 @@ public partial class ToolsView
 
         if (_runningTool == tool)                 // ya lo está rehaciendo
         {
-            RefreshReportState();
+            ShowReport(null);
             return Task.CompletedTask;
         }
 
@@ -364,6 +364,8 @@ public partial class ToolsView
 
         if (_reportTool != tool)                  // se cambió de informe a mitad
         {
+            if (_shown is null) ReportStatus.Text = "";   // ya no espera a la IA: «Otra vez» lo pide
+            RefreshReportState();
             return;
         }
         if (result is not null)

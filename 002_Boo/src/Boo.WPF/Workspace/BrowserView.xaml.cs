@@ -511,7 +511,7 @@ public partial class BrowserView : UserControl
       await ProbeServicesAsync();
       var order = _vm.AllRoots.ToList();
       var first = _vm.BackgroundItems.Where(r => r.WebUrl is not null)
-                    .OrderBy(r => r.ProjectRoot is null ? 99 : order.FindIndex(o => string.Equals(o.TrimEnd('\\'), r.ProjectRoot, StringComparison.OrdinalIgnoreCase))).FirstOrDefault();
+                    .OrderBy(r => r.ProjectRoot is not null && order.FindIndex(o => string.Equals(o.TrimEnd('\\'), r.ProjectRoot, StringComparison.OrdinalIgnoreCase)) is >= 0 and var i ? i : 99).FirstOrDefault();
       if (first is not null) Navigate(first.WebUrl!);
       else ShowPanel();
    }
@@ -603,7 +603,7 @@ public partial class BrowserView : UserControl
          LogText.Text = string.Join('\n', lines.Skip(fs.Length > MaxBytes ? 1 : 0).TakeLast(MaxLogLines)).TrimEnd();
          if (atBottom) Dispatcher.BeginInvoke(LogText.ScrollToEnd, System.Windows.Threading.DispatcherPriority.Loaded);
       }
-      catch (IOException) { }   // justo a la vez que escribe el servidor: el siguiente tick lo pilla
+      catch (IOException) { _logLength = -1; }   // justo a la vez que escribe el servidor: el siguiente tick lo pilla
    }
 
    void LogBack_Click(object sender, RoutedEventArgs e)

@@ -42,7 +42,7 @@ public static partial class ArchitectureAnalyzer
     private static string CacheDir =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Boo", "architecture");
 
-    private static string CacheFile(string root)
+    internal static string CacheFile(string root)
     {
         string key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(root).TrimEnd('\\').ToLowerInvariant())));
         return Path.Combine(CacheDir, new DirectoryInfo(root).Name + "-" + key[..12] + ".json");

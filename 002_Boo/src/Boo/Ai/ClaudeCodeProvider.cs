@@ -162,9 +162,11 @@ public sealed class ClaudeCodeProvider(string exePath, int booPort = 5199) : IAi
         void Line(string line)
         {
             Interlocked.Exchange(ref lastLine, DateTime.Now.Ticks);
-            JsonElement root;
-            try { root = JsonDocument.Parse(line).RootElement; }
+            JsonDocument doc;
+            try { doc = JsonDocument.Parse(line); }
             catch (JsonException) { return; }
+            using var parsed = doc;
+            var root = parsed.RootElement;
             var type = Str(root, "type");
             lastWasResult = type == "result";
 
@@ -257,7 +259,7 @@ public sealed class ClaudeCodeProvider(string exePath, int booPort = 5199) : IAi
                         var seen = Interlocked.Read(in lastLine);
                         _ = Task.Delay(TimeSpan.FromSeconds(20)).ContinueWith(_ =>
                         {
-                            if (Interlocked.Read(in lastLine) != seen) return;
+                            if (Interlocked.Read(in lastLine) != seen || _live != live) return;   // or a new turn owns the queue now
                             _liveSent.Clear();
                             live.Writer.TryComplete();
                         });

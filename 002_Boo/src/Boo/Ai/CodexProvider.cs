@@ -71,9 +71,11 @@ public sealed class CodexProvider : IAiProvider
         var startedCommands = new HashSet<string>(); // ids de comando ya abiertos por item.started
         var (code, stderr) = await ProcessRunner.RunAsync(exe, args, req.WorkingDirectory, req.Prompt, line =>
         {
-            JsonElement ev;
-            try { ev = JsonDocument.Parse(line).RootElement; }
+            JsonDocument doc;
+            try { doc = JsonDocument.Parse(line); }
             catch (System.Text.Json.JsonException) { return; } // línea no-JSON
+            using var parsed = doc;
+            JsonElement ev = parsed.RootElement;
             string type = ClaudeCodeProvider.Str(ev, "type") ?? "";
             if (type == "thread.started")
                 _threadId = ClaudeCodeProvider.Str(ev, "thread_id") ?? _threadId;

@@ -96,9 +96,8 @@ public sealed partial class GenericCliProvider : IAiProvider
             foreach (var tok in Tokenize(agent.Arguments))
             {
                 if (tok == "{modo}") { arguments.AddRange(Tokenize(modeArgs)); continue; }
-                arguments.Add(tok == "{prompt}" ? (bat ? SafeForCmd(prompt) : prompt)
-                    : tok == "{promptfile}" ? promptFile!
-                    : tok);
+                arguments.Add(tok.Replace("{promptfile}", promptFile)   // también dentro de un token: --prompt={prompt}
+                    .Replace("{prompt}", bat ? SafeForCmd(prompt) : prompt));
             }
             var (code, stderr) = await ProcessRunner.RunAsync(exe, arguments, req.WorkingDirectory,
                 viaArgument ? "" : prompt, line =>

@@ -209,7 +209,10 @@ public sealed class OpenAiCompatibleProvider(string name, string baseUrl, string
                     return $"Escrito {Rel(target)}.";
                 case "edit_file" when !readOnly:
                     string edit = Resolve(Arg("path"), req);
-                    string original = await File.ReadAllTextAsync(edit, ct), oldText = Arg("old_text"), newText = Arg("new_text");
+                    byte[] raw = await File.ReadAllBytesAsync(edit, ct);
+                    // Un archivo que no es UTF-8 (Windows-1252…) se lee y se escribe byte a byte: lo demás queda igual.
+                    Encoding encoding = System.Text.Unicode.Utf8.IsValid(raw) ? new UTF8Encoding(false) : Encoding.Latin1;
+                    string original = encoding.GetString(raw), oldText = Arg("old_text"), newText = Arg("new_text");
                     if (oldText.Length == 0) return "old_text está vacío; no se cambió nada.";
                     // Los modelos suelen escribir \n aunque el archivo use \r\n.
                     if (Count(original, oldText) == 0 && original.Contains("\r\n") && !oldText.Contains('\r'))
@@ -219,7 +222,7 @@ public sealed class OpenAiCompatibleProvider(string name, string baseUrl, string
                         return count == 0 ? $"old_text no aparece en {Rel(edit)}; no se cambió nada."
                             : $"old_text aparece {count} veces en {Rel(edit)}; añade contexto para que sea único. No se cambió nada.";
                     int at = original.IndexOf(oldText, StringComparison.Ordinal);
-                    await File.WriteAllTextAsync(edit, original[..at] + newText + original[(at + oldText.Length)..], new UTF8Encoding(false), ct);
+                    await File.WriteAllTextAsync(edit, original[..at] + newText + original[(at + oldText.Length)..], encoding, ct);
                     events.Report(new ActivityEvent("Editó " + Rel(edit)));
                     return $"Editado {Rel(edit)}.";
                 case "write_file" or "edit_file":

@@ -59,8 +59,8 @@ public sealed class McpServerHost : IAsyncDisposable
             : await store.AnswerAsync(id.Trim(), body.Answer) ? Text("Respuesta enviada al desarrollador.")
             : Text($"No existe ninguna pregunta con id '{id}'.", StatusCodes.Status404NotFound));
 
+        _app = app;   // guardada antes de arrancar: si el puerto está ocupado, DisposeAsync la libera igual
         await app.StartAsync();
-        _app = app;
     }
 
     private sealed record AnswerBody(string? Answer);

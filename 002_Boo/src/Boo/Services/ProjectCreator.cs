@@ -106,7 +106,7 @@ public static class ProjectCreator
                 string cargo = ProcessRunner.FindOnPath("cargo")
                                ?? throw new InvalidOperationException("Falta Rust (cargo). Instálalo desde rustup.rs.");
                 log("Creando el proyecto con Cargo…");
-                await Run(cargo, ["new", folder, "--name", Identifier(name), "--vcs", "none"], parentDir, log, ct);
+                await Run(cargo, [Directory.Exists(folder) ? "init" : "new", folder, "--name", Identifier(name), "--vcs", "none"], parentDir, log, ct);   // «new» no acepta una carpeta que ya existe (vacía)
                 if (git)
                     await File.WriteAllTextAsync(Path.Combine(folder, ".gitignore"), "/target\n", ct);
                 break;

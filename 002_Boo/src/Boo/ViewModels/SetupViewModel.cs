@@ -235,7 +235,7 @@ public sealed partial class SetupViewModel : ObservableObject
             AiGuideExporter.Export(_settings.Current, dialog.FileName);
             StatusMessage = $"Fichero guardado: {dialog.FileName}";
             Process.Start(new ProcessStartInfo("explorer.exe",
-                $"/select,\"{dialog.FileName}\""));
+                $"/select,\"{dialog.FileName}\""))?.Dispose();
         }
         catch (Exception ex)
         {

@@ -245,7 +245,7 @@ public partial class CliAgentsWindow : Window
         System.Diagnostics.Process? process = null;
         try
         {
-            using var running = process = new System.Diagnostics.Process
+            process = new System.Diagnostics.Process
             {
                 StartInfo = new System.Diagnostics.ProcessStartInfo(path, "--version")
                 {
@@ -274,6 +274,7 @@ public partial class CliAgentsWindow : Window
         {
             ShowTest(ex.Message, error: true);
         }
+        finally { process?.Dispose(); }   // tras los catch: si no respondió, antes hay que matarlo
     }
 
     private void ShowTest(string text, bool error)

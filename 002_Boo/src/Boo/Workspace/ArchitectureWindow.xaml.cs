@@ -94,7 +94,7 @@ public partial class ArchitectureWindow
             var script = await MermaidScriptAsync();
             // El diagrama se sirve desde disco, no con NavigateToString: un string se carga sin URL base
             // y la ruta relativa del script no se resolvería.
-            var page = Path.Combine(AssetsDir, "diagram.html");
+            var page = Path.Combine(AssetsDir, Path.GetFileNameWithoutExtension(ArchitectureAnalyzer.CacheFile(_vm.Root)) + ".html");   // una por proyecto
             await File.WriteAllTextAsync(page, Html(result, "<script src=\"" + Path.GetFileName(script) + "\"></script>"));
             await Web.EnsureCoreWebView2Async(await WebEnvironmentAsync());
             Web.Visibility = System.Windows.Visibility.Visible;
@@ -110,7 +110,7 @@ public partial class ArchitectureWindow
     }
 
     /// <summary>El entorno de WebView2, con su carpeta de datos compartida entre proyectos igual que la librería de Mermaid.</summary>
-    internal static Task<CoreWebView2Environment> WebEnvironmentAsync() => _environment ??= CoreWebView2Environment.CreateAsync(
+    internal static Task<CoreWebView2Environment> WebEnvironmentAsync() => _environment is { IsFaulted: false } e ? e : _environment = CoreWebView2Environment.CreateAsync(
         browserExecutableFolder: null,
         userDataFolder: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Boo.AppInfo.Name, "webview2"),
         options: null);

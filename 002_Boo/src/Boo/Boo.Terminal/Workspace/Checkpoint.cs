@@ -44,7 +44,7 @@ public sealed class Checkpoint
                 }
                 cp._files[Path.GetRelativePath(root, full)] = (fi.Length, fi.LastWriteTimeUtc, bytes);
             }
-            catch (IOException) { }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
         return cp;
     }
@@ -146,7 +146,7 @@ public sealed class Checkpoint
 
     private static int CountLines(string s) => s.Length == 0 ? 0 : s.Split('\n').Length - (s.EndsWith('\n') ? 1 : 0);
 
-    private static byte[]? SafeRead(string f) { try { return File.ReadAllBytes(f); } catch (IOException) { return null; } }
+    private static byte[]? SafeRead(string f) { try { return File.ReadAllBytes(f); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; } }
 }
 
 /// <summary>One line of a diff: a change (with its line number in each side, -/+ of either missing) or a folded gap note.</summary>

@@ -39,6 +39,7 @@ public sealed class CompletionController
     public void SetDocument(string? path, LanguageInfo? lang)
     {
         _window?.Close();
+        _request++;   // lo que aún pida el documento anterior ya no se muestra
         _path = path;
         _lang = lang;
         _dismissedWordStart = -1;

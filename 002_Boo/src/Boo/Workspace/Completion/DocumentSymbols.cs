@@ -41,8 +41,8 @@ public sealed partial class DocumentSymbols
             if (lang.Keywords.Contains(name)) continue;
             var (start, end) = Innermost(blocks, m.Index);
             var brace = text.IndexOf('{', m.Index);
-            if (brace >= 0 && text.AsSpan(m.Index, brace - m.Index) is var head && head.Contains(')') && head.IndexOfAny(';', '}') < 0)
-                (start, end) = blocks.Last(b => b.Start == brace);   // un parámetro: vale en el cuerpo que abre después
+            if (brace >= 0 && text.AsSpan(m.Index, brace - m.Index) is var head && head.Count(')') > head.Count('(') && head.IndexOfAny(';', '}') < 0)
+                (start, end) = blocks.Last(b => b.Start == brace);   // un parámetro (su paréntesis cierra antes de la llave): vale en el cuerpo que abre después
             if (m.Index < offset && start <= offset && offset <= end) visible.Add(name);
             else hidden.Add(name);
         }

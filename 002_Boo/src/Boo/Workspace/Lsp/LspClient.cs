@@ -61,7 +61,7 @@ public sealed partial class LspClient : IAsyncDisposable
         var client = new LspClient(name, proc);
 
         var rootUri = ToUri(root);
-        var init = await client.RequestAsync("initialize", new JsonObject
+        var initializing = client.RequestAsync("initialize", new JsonObject
         {
             ["processId"] = Environment.ProcessId,
             ["rootUri"] = rootUri,
@@ -87,6 +87,9 @@ public sealed partial class LspClient : IAsyncDisposable
                 ["workspace"] = new JsonObject { ["configuration"] = true, ["workspaceFolders"] = true },
             },
         }, TimeSpan.FromSeconds(60), ct);
+        JsonNode? init;
+        try { init = await initializing; }
+        catch { await client.DisposeAsync(); throw; }   // sin respuesta o cancelado: el servidor no se queda corriendo
 
         if (init?["capabilities"]?["completionProvider"]?["triggerCharacters"] is JsonArray tc)
             foreach (var n in tc)

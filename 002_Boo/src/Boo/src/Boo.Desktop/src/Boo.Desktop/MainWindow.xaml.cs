@@ -140,6 +140,7 @@ public partial class MainWindow
     private void ShowBubble()
     {
         _bubbleTimer.Stop();
+        _bubbleTimer.Interval = TimeSpan.FromSeconds(5);   // al salir el puntero se quedó en 2 s
         var wasHidden = Bubble.Visibility != Visibility.Visible;
 
         // el globo ocupa el lugar de la tarjeta de estado, un poco más arriba
