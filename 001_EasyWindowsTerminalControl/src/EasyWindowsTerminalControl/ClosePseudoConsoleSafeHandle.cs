@@ -4,7 +4,7 @@ namespace Windows.Win32.System.Console;
 
 internal class ClosePseudoConsoleSafeHandle : SafeHandle
 {
-    public ClosePseudoConsoleSafeHandle() : base((nint)0, true)
+    public ClosePseudoConsoleSafeHandle() : base(0, true)
     {
     }
 
@@ -16,7 +16,7 @@ internal class ClosePseudoConsoleSafeHandle : SafeHandle
 
     protected override bool ReleaseHandle()
     {
-        PInvoke.ClosePseudoConsole((HPCON)(nint)this.handle);
+        PInvoke.ClosePseudoConsole((HPCON)this.handle);
         return true;
     }
 

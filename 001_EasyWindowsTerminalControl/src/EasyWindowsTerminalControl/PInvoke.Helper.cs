@@ -77,7 +77,7 @@ namespace Windows.Win32
                     if (hConsoleHandle != null)
                     {
                         hConsoleHandle.DangerousAddRef(ref hConsoleHandleAddRef);
-                        hConsoleHandleLocal = new Windows.Win32.Foundation.HANDLE((nint)hConsoleHandle.DangerousGetHandle());
+                        hConsoleHandleLocal = new Windows.Win32.Foundation.HANDLE(hConsoleHandle.DangerousGetHandle());
                     }
                     else
                     {
@@ -102,7 +102,7 @@ namespace Windows.Win32
                 if (hConsoleHandle != null)
                 {
                     hConsoleHandle.DangerousAddRef(ref hConsoleHandleAddRef);
-                    hConsoleHandleLocal = new Windows.Win32.Foundation.HANDLE((nint)hConsoleHandle.DangerousGetHandle());
+                    hConsoleHandleLocal = new Windows.Win32.Foundation.HANDLE(hConsoleHandle.DangerousGetHandle());
                 }
                 else
                 {
@@ -135,7 +135,7 @@ namespace Windows.Win32
                 if (hPC != null)
                 {
                     hPC.DangerousAddRef(ref hPCAddRef);
-                    hPCLocal = new HPCON((nint)hPC.DangerousGetHandle());
+                    hPCLocal = new HPCON(hPC.DangerousGetHandle());
                 }
                 else
                 {
@@ -160,7 +160,7 @@ namespace Windows.Win32
                 if (hInput != null)
                 {
                     hInput.DangerousAddRef(ref hInputAddRef);
-                    hInputLocal = new Windows.Win32.Foundation.HANDLE((nint)hInput.DangerousGetHandle());
+                    hInputLocal = new Windows.Win32.Foundation.HANDLE(hInput.DangerousGetHandle());
                 }
                 else
                 {
@@ -170,7 +170,7 @@ namespace Windows.Win32
                 if (hOutput != null)
                 {
                     hOutput.DangerousAddRef(ref hOutputAddRef);
-                    hOutputLocal = new Windows.Win32.Foundation.HANDLE((nint)hOutput.DangerousGetHandle());
+                    hOutputLocal = new Windows.Win32.Foundation.HANDLE(hOutput.DangerousGetHandle());
                 }
                 else
                 {
@@ -179,7 +179,7 @@ namespace Windows.Win32
                 HPCON phPCLocal;
 
                 var __result = CreatePseudoConsole(size, hInputLocal, hOutputLocal, dwFlags, &phPCLocal);
-                phPC = new ClosePseudoConsoleSafeHandle((nint)phPCLocal, true);
+                phPC = new ClosePseudoConsoleSafeHandle(phPCLocal, true);
                 return __result;
             }
             finally

@@ -1,6 +1,4 @@
 #pragma warning disable CS1591, CS0169, CS8981, IDE1006
-#pragma warning disable CA1069 // Enums values should not be duplicated
-#pragma warning restore CA1069 // Enums values should not be duplicated
 #nullable enable
 namespace Windows.Win32.System.Threading
 {
