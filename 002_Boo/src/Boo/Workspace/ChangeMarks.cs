@@ -12,15 +12,11 @@ using ICSharpCode.AvalonEdit.Rendering;
 
 namespace Boo.Workspace;
 
-/// <summary>Marcas de diff *en vivo* sobre el documento (D9): verde/coral sutiles en el
+/// <summary>Marcas de diff *en vivo* sobre el documento: verde/coral sutiles en el
 /// fondo de cada línea añadida o con texto borrado respecto a una línea base, más un
-/// endentado de 6px en el margen izquierdo (variante "chip endentado" de v4) y una cuña
+/// endentado de 6px en el margen izquierdo (variante "chip endentado") y una cuña
 /// breve junto a las líneas con algo borrado. El coloreado es por línea (DiffPlex
-/// InlineDiffBuilder); las líneas borradas completas van en bloque al hover.
-///
-/// Vive en SourceOps (no en src/): toca un <see cref="TextEditor"/> (AvalonEdit es una
-/// referencia de proyecto compartida con el host) y depende de DiffPlex, ninguna de las
-/// dos cosas autorizada fuera del zone de su familia.</summary>
+/// InlineDiffBuilder); las líneas borradas completas van en bloque al hover.</summary>
 public sealed class ChangeMarks
 {
     private const int MaxChars = 400_000;   // más grande: se desactiva (coste de diff O(N·M))
