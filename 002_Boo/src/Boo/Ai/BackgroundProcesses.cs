@@ -299,8 +299,8 @@ public static class BackgroundProcesses
     static Dictionary<int, List<int>> ListeningPorts()
     {
         Dictionary<int, List<int>> map = [];
-        AddPorts(map, 2);  // AF_INET
-        AddPorts(map, 23); // AF_INET6
+        AddPorts(map, AfInet);  // AF_INET
+        AddPorts(map, AfInet6); // AF_INET6
         foreach (var list in map.Values) list.Sort();
         return map;
     }

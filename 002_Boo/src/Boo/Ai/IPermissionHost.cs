@@ -7,7 +7,7 @@ namespace Boo.Ai;
 /// </summary>
 public interface IPermissionHost
 {
-    /// <summary>"Allow tool everywhere?" (Escritura-013 §4.2): answered once, not per use.</summary>
+    /// <summary>"Allow tool everywhere?": answered once, not per use.</summary>
     bool IsAlwaysAllowed(string toolName);
 
     void Present(PermissionRequest request);

@@ -6,7 +6,7 @@ using Boo.Services;
 
 namespace Boo.Ai;
 
-/// <summary>Lo que se descubre al empezar, para el menú del chat (ISSUE-057/058/059).
+/// <summary>Lo que se descubre al empezar, para el menú del chat.
 /// Sin localizar el CLI o sin modelo que chatee, no aparece.</summary>
 public static class ProviderCatalog
 {
@@ -51,7 +51,7 @@ public static class ProviderCatalog
             options.Add(new("Ollama · " + model, "Modelo local",
                 "Modelo en tu PC. Boo le da herramientas para leer y editar archivos; no ejecuta comandos.",
                 () => new OpenAiCompatibleProvider("Ollama · " + model,
-                    "http://localhost:11434/v1", null, model, store, () => settings.Current)));
+                    OllamaUrl + "/v1", null, model, store, () => settings.Current)));
 
         foreach (ApiEndpoint e in settings.Current.ApiEndpoints.Where(e => e.BaseUrl.Length > 0 && e.Model.Length > 0))
             options.Add(new(e.Name + " · " + e.Model, "API",

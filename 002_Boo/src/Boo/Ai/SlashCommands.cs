@@ -8,7 +8,7 @@ using Boo.Services;
 namespace Boo.Ai;
 
 /// <summary>
-/// The commands the slash palette and the "/" autocomplete offer (Escritura-017 §1).
+/// The commands the slash palette and the "/" autocomplete offer.
 ///
 /// Two sources. The interface's own — starting a new chat, or opening the history —
 /// live here and never change. Claude Code's come from <c>system/init</c>, the only place
@@ -102,7 +102,7 @@ public static class SlashCommands
 
     /// <summary>
     /// Claude Code's own, with a Spanish description. <c>init</c> declares only their
-    /// names (Escritura-017 §1.6); <c>compact</c> and <c>context</c> at least answer a
+    /// names; <c>compact</c> and <c>context</c> at least answer a
     /// real question — whether a conversation has run out of room — which no other
     /// element of the interface does, and <c>usage</c> what was spent this week. The
     /// rest — <c>login</c>, <c>goal</c>… — mean little without the console behind them.
