@@ -113,37 +113,37 @@ public sealed class BrowserTools
     [McpServerTool(Name = "browser_screenshot", ReadOnly = true), Description(ScreenshotDesc)]
     public static Task<CallToolResult> Screenshot(
         [Description("true = la página entera (hasta 6000 px de alto); false = solo lo que se ve.")] bool full_page = false,
-        [Description("Nombre del proyecto (si hay varios abiertos en Boo). Vacío = el último usado.")] string? project = null) =>
+        [Description(ProjectDesc)] string? project = null) =>
         Mcp("browser_screenshot", new JsonObject { ["full_page"] = full_page }, project);
 
     [McpServerTool(Name = "browser_navigate"), Description(NavigateDesc)]
     public static Task<CallToolResult> Navigate(
         [Description("Dirección o ruta.")] string url,
-        [Description("Nombre del proyecto (si hay varios abiertos en Boo). Vacío = el último usado.")] string? project = null) =>
+        [Description(ProjectDesc)] string? project = null) =>
         Mcp("browser_navigate", new JsonObject { ["url"] = url }, project);
 
     [McpServerTool(Name = "browser_reload"), Description(ReloadDesc)]
     public static Task<CallToolResult> Reload(
-        [Description("Nombre del proyecto (si hay varios abiertos en Boo). Vacío = el último usado.")] string? project = null) =>
+        [Description(ProjectDesc)] string? project = null) =>
         Mcp("browser_reload", new JsonObject(), project);
 
     [McpServerTool(Name = "browser_console", ReadOnly = true), Description(ConsoleDesc)]
     public static Task<CallToolResult> Console(
         [Description("true = solo errores y avisos.")] bool only_errors = true,
-        [Description("Nombre del proyecto (si hay varios abiertos en Boo). Vacío = el último usado.")] string? project = null) =>
+        [Description(ProjectDesc)] string? project = null) =>
         Mcp("browser_console", new JsonObject { ["only_errors"] = only_errors }, project);
 
     [McpServerTool(Name = "browser_eval"), Description(EvalDesc)]
     public static Task<CallToolResult> Eval(
         [Description("Expresión JavaScript; se devuelve su valor (p. ej. getComputedStyle(document.querySelector('h1')).fontSize).")] string script,
-        [Description("Nombre del proyecto (si hay varios abiertos en Boo). Vacío = el último usado.")] string? project = null) =>
+        [Description(ProjectDesc)] string? project = null) =>
         Mcp("browser_eval", new JsonObject { ["script"] = script }, project);
 
     [McpServerTool(Name = "browser_device"), Description(DeviceDesc)]
     public static Task<CallToolResult> Device(
         [Description("pantalla | escritorio | portatil | ipad | iphone | ajustada")] string device,
         [Description("true = en horizontal.")] bool landscape = false,
-        [Description("Nombre del proyecto (si hay varios abiertos en Boo). Vacío = el último usado.")] string? project = null) =>
+        [Description(ProjectDesc)] string? project = null) =>
         Mcp("browser_device", new JsonObject { ["device"] = device, ["landscape"] = landscape }, project);
 
     private static BrowserToolResult Fail(string message) => new BrowserToolResult(message, null, null, true);

@@ -56,14 +56,13 @@ public sealed class ExplanationStore(Dispatcher dispatcher, string folder)
     /// <summary>Las preguntas sin entregar (de un proyecto, o de todos): se entregan una sola vez.</summary>
     public Task<List<PendingQuestion>> TakePendingQuestionsAsync(string? project) => OnUi(() =>
     {
-        var taken = Pending(project)
+        return Pending(project)
             .Select(p =>
             {
                 p.Question.Taken = true;
                 return new PendingQuestion(p.Question.Id, p.Explanation.Id, p.Explanation.Title, p.Explanation.Project, p.Question.Text);
             })
             .ToList();
-        return taken;
     }, save: true);
 
     public Task<int> CountPendingAsync(string? project) => OnUi(() => Pending(project).Count(), save: false);

@@ -82,10 +82,10 @@ public static class Updater
         var text = $"Hay una versión nueva de Boo ({info.TargetFullRelease.Version}) y ya está descargada.\n\n"
                  + "¿Reiniciar Boo ahora para actualizar?\n"
                  + "Si no, se instalará sola cuando cierres Boo.";
-        var hecho = owner is null
+        var answer = owner is null
             ? MessageBox.Show(text, "Boo", MessageBoxButton.YesNo, MessageBoxImage.Information)
             : MessageBox.Show(owner, text, "Boo", MessageBoxButton.YesNo, MessageBoxImage.Information);
-        if (hecho != MessageBoxResult.Yes) return;
+        if (answer != MessageBoxResult.Yes) return;
 
         try
         {

@@ -8,7 +8,7 @@ namespace Boo.ViewModels;
     Justification = "Tipo interno consumido por Sidebar.xaml vía binding.")]
 /// <summary>
 /// Entrada de filtro por categoría en el sidebar.
-/// `Key` = valor de `category` en frontmatter; `"__all__"` es el especial "todas".
+/// `Key` = valor de `category` en frontmatter; `null` es el especial "todas".
 /// `Label` = nombre visible (con primera letra en mayúscula para las categorías reales).
 /// </summary>
 public sealed record CategoryFilter(string Key, string Label);

@@ -24,9 +24,9 @@ public sealed partial class ProjectItem : ObservableObject
     [NotifyPropertyChangedFor(nameof(UnreadText))]
     private int unread;
 
-    /// <summary>Texto formateado para el número total de lessons.</summary>
+    /// <summary>Texto formateado para el número total de explicaciones.</summary>
     public string CountText => Count == 1 ? "1 explicación" : $"{Count} explicaciones";
 
-    /// <summary>Texto formateado para el subtítulo de lessons sin leer.</summary>
+    /// <summary>Texto formateado para el subtítulo de explicaciones sin leer.</summary>
     public string UnreadText => Unread == 1 ? "1 nueva" : $"{Unread} nuevas";
 }

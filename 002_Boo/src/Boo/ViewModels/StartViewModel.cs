@@ -80,18 +80,18 @@ public sealed partial class StartViewModel : ObservableObject
     /// <summary>Re-reads the WorkspaceSession catalog (+ last folder opened).</summary>
     public void RefreshRecent()
     {
-        var raw = WorkspaceSessionStore.Recent().Select(r => (Path: r.Root, ModifiedUtc: r.When)).ToList();
+        var raw = WorkspaceSessionStore.Recent().Select(r => (Path: r.Root, When: r.When)).ToList();
         var last = _settings.Current.LastProjectFolder;
         if (last is not null && Directory.Exists(last)
             && !raw.Any(r => string.Equals(Norm(r.Path), Norm(last), StringComparison.OrdinalIgnoreCase)))
             raw.Add((last, Directory.GetLastWriteTime(last)));
 
         _all = raw.GroupBy(r => Norm(r.Path), StringComparer.OrdinalIgnoreCase)
-            .Select(g => g.OrderByDescending(r => r.ModifiedUtc).First())
-            .OrderByDescending(r => r.ModifiedUtc)
+            .Select(g => g.OrderByDescending(r => r.When).First())
+            .OrderByDescending(r => r.When)
             .Select(r => new RecentProjectItem(
                 new DirectoryInfo(r.Path).Name, r.Path,
-                Path.GetDirectoryName(Norm(r.Path)) ?? "", Ago(r.ModifiedUtc),
+                Path.GetDirectoryName(Norm(r.Path)) ?? "", Ago(r.When),
                 File.Exists(Path.Combine(r.Path, ".mcp.json"))
                     && File.ReadAllText(Path.Combine(r.Path, ".mcp.json")).Contains("\"boo\""),
                 IsSpace: ProjectSpace.IsSpace(r.Path)))

@@ -34,12 +34,12 @@ public sealed partial class MainViewModel
     [RelayCommand(CanExecute = nameof(HasSelection))]
     private async Task Delete()
     {
-        var whose = Selected;
-        if (MessageBox.Show("¿Borrar la explicación \"" + whose!.Title + "\"?",
+        var explanation = Selected;
+        if (MessageBox.Show("¿Borrar la explicación \"" + explanation!.Title + "\"?",
                 "Boo", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
 
         Selected = null;
-        await _store.DeleteAsync(whose);
+        await _store.DeleteAsync(explanation);
     }
 
     [RelayCommand]
