@@ -61,5 +61,5 @@ public static class BooBrowsers
 }
 
 /// <summary>Una sugerencia del dropdown del navegador integrado: bookmark, entrada del
-/// historial o un "Buscar X" en navy al fondo (D11).</summary>
+/// historial o un "Buscar X" en navy al fondo.</summary>
 public sealed record BrowserSuggestion(string Url, string Title, string Detail);

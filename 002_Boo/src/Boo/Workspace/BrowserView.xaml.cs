@@ -396,8 +396,8 @@ public partial class BrowserView : UserControl
       }
 
       // La página entera, hasta un alto máximo.
-      using var metricsShot = JsonDocument.Parse(await core.CallDevToolsProtocolMethodAsync("Page.getLayoutMetrics", "{}"));
-      var size = metricsShot.RootElement.GetProperty("cssContentSize");
+      using var metrics = JsonDocument.Parse(await core.CallDevToolsProtocolMethodAsync("Page.getLayoutMetrics", "{}"));
+      var size = metrics.RootElement.GetProperty("cssContentSize");
       var width = size.GetProperty("width").GetDouble();
       var height = Math.Min(MaxPageHeight, size.GetProperty("height").GetDouble());
       var scale = _device is not null && _emulate ? _device.Dpr : 1;   // la imagen viene a la escala del aparato simulado
@@ -597,8 +597,7 @@ public partial class BrowserView : UserControl
          using var fs = new FileStream(_logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
          if (fs.Length > MaxBytes) fs.Seek(-MaxBytes, SeekOrigin.End);
          using var reader = new StreamReader(fs);
-         var content = reader.ReadToEnd();
-         var lines = content.Split('\n');
+         var lines = reader.ReadToEnd().Split('\n');
          var atBottom = LogText.VerticalOffset + LogText.ViewportHeight >= LogText.ExtentHeight - 4 || LogText.Text.Length == 0;
          LogText.Text = string.Join('\n', lines.Skip(fs.Length > MaxBytes ? 1 : 0).TakeLast(MaxLogLines)).TrimEnd();
          if (atBottom) Dispatcher.BeginInvoke(LogText.ScrollToEnd, System.Windows.Threading.DispatcherPriority.Loaded);
