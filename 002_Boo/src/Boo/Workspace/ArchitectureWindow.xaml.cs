@@ -146,15 +146,15 @@ public partial class ArchitectureWindow
               "</section>"
             : "";
 
-        string theme = Color("Bg", "#111317"), panel = Color("Panel", "#1B1E24"), panel2 = Color("Panel2", "#23272F");
+        string bg = Color("Bg", "#111317"), panel = Color("Panel", "#1B1E24"), panel2 = Color("Panel2", "#23272F");
         string text = Color("Text", "#ECECEC"), muted = Color("TextDim", "#A0A4AD");
-        string line = Color("LineStrong", "#3A3F49"), blue = Color("Accent", "#F2D541");
+        string line = Color("LineStrong", "#3A3F49"), accent = Color("Accent", "#F2D541");
 
         return $$"""
 <!doctype html>
 <html lang="es"><head><meta charset="utf-8"><title>{{H(TitleText.Text)}}</title>
 <style>
-  html,body{margin:0;height:100%;background:{{theme}};color:{{text}};font-family:Nunito,"Segoe UI",sans-serif}
+  html,body{margin:0;height:100%;background:{{bg}};color:{{text}};font-family:Nunito,"Segoe UI",sans-serif}
   #wrap{height:100%;overflow:hidden;position:relative;cursor:grab;user-select:none;touch-action:none}
   #diagram{position:absolute;left:0;top:0;transform-origin:0 0;padding:28px}
   #error{display:none;padding:24px;color:#ff8a8a;white-space:pre-wrap;font-family:Consolas,monospace}
@@ -170,11 +170,11 @@ public partial class ArchitectureWindow
   const code = {{JsonSerializer.Serialize(r.Mermaid)}};
   mermaid.initialize({ startOnLoad:false, securityLevel:'strict', theme:'base',
     flowchart:{ curve:'basis', padding:14, nodeSpacing:46, rankSpacing:56, htmlLabels:true },
-    themeVariables:{ fontFamily:'Nunito, Segoe UI, sans-serif', fontSize:'15px', background:'{{theme}}',
+    themeVariables:{ fontFamily:'Nunito, Segoe UI, sans-serif', fontSize:'15px', background:'{{bg}}',
       primaryColor:'{{panel2}}', primaryTextColor:'{{text}}', primaryBorderColor:'{{line}}',
       secondaryColor:'{{panel}}', tertiaryColor:'{{panel}}', lineColor:'{{muted}}', textColor:'{{text}}',
-      clusterBkg:'{{panel}}', clusterBorder:'{{line}}', titleColor:'{{blue}}',
-      edgeLabelBackground:'{{theme}}', nodeTextColor:'{{text}}' } });
+      clusterBkg:'{{panel}}', clusterBorder:'{{line}}', titleColor:'{{accent}}',
+      edgeLabelBackground:'{{bg}}', nodeTextColor:'{{text}}' } });
   // Lienzo libre, como un mapa: arrastrar mueve; la rueda acerca o aleja hacia donde apunta el ratón;
   // doble clic acerca ese punto. Todo con translate + scale (sin barras de scroll que no cuadran).
   let scale = 1, x = 0, y = 0;

@@ -5,7 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Boo.Workspace;
 
-/// <summary>Un proceso en segundo plano del panel <c>.bg-shells</c>.</summary>
+/// <summary>Un proceso en segundo plano del panel <c>ProcessesPanel</c>.</summary>
 public sealed partial class BackgroundRow : ObservableObject
 {
     private readonly BackgroundItem _item;

@@ -14,7 +14,7 @@ namespace Boo.Workspace;
 
 /// <summary>Marcas de diff *en vivo* sobre el documento: verde/coral sutiles en el
 /// fondo de cada línea añadida o con texto borrado respecto a una línea base, más un
-/// endentado de 6px en el margen izquierdo (variante "chip endentado") y una cuña
+/// endentado de 6px en el margen izquierdo y una cuña
 /// breve junto a las líneas con algo borrado. El coloreado es por línea (DiffPlex
 /// InlineDiffBuilder); las líneas borradas completas van en bloque al hover.</summary>
 public sealed class ChangeMarks
@@ -149,7 +149,7 @@ public sealed class ChangeMarks
         }
     }
 
-    /// <summary>Margen izquierdo, 6px, variante "chip endentado" del diseño v4 (no la franja
+    /// <summary>Margen izquierdo, 6px (no la franja
     /// pegada a la izquierda): franja de 3px vertical y verde en cada línea añadida, cuña
     /// roja breve en el borde superior de cada línea precedida de texto borrado.</summary>
     private sealed class Margin : AbstractMargin

@@ -118,12 +118,11 @@ public sealed class Checkpoint
         }
 
         if (context < 0) return all; // caller wants the full interleaved listing
-        var k = context;
         var keep = new bool[all.Count];
         for (var i = 0; i < all.Count; i++)
         {
             if (all[i].Kind == DiffLineKind.Context) continue;
-            for (var j = Math.Max(0, i - k); j <= Math.Min(all.Count - 1, i + k); j++) keep[j] = true;
+            for (var j = Math.Max(0, i - context); j <= Math.Min(all.Count - 1, i + context); j++) keep[j] = true;
         }
         var folded = new List<DiffLine>();
         var idx = 0;

@@ -203,7 +203,7 @@ public partial class ToolsView
                         continue;                        // generados y volcados gigantes no cuentan
                     }
 
-                    var lines = (long)File.ReadLines(file).LongCount();
+                    var lines = File.ReadLines(file).LongCount();
                     var (n, total) = tally.GetValueOrDefault(lang);
                     tally[lang] = (n + 1, total + lines);
                     files++;
@@ -257,8 +257,8 @@ public partial class ToolsView
         }
 
         ResultPanel.Visibility = Visibility.Visible;
-        ResultTitle.Text = total > 300
-            ? "Tareas pendientes: " + total + " (se muestran " + 300 + ")"
+        ResultTitle.Text = total > CodeTodoScanner.MaxTodos
+            ? "Tareas pendientes: " + total + " (se muestran " + CodeTodoScanner.MaxTodos + ")"
             : "Tareas pendientes: " + total;
         ResultText.Visibility = Visibility.Collapsed;
         TodoHint.Visibility = Visibility.Visible;
