@@ -51,11 +51,11 @@ public static class WorkspaceSessionStore
         return Path.Combine(Dir, new DirectoryInfo(root).Name + "-" + hash[..12] + ".json");
     }
 
-    /// <summary>Workspaces that have saved state, newest first — feeds the File ▸ Recent submenu.</summary>
+    /// <summary>Workspaces that have saved state, newest first.</summary>
     public static IReadOnlyList<string> KnownRoots() => [.. Recent().Select(r => r.Root)];
 
     /// <summary>Workspaces that have saved state, newest first, with WHEN they were last saved (the file's last-write
-    /// time) — for the File ▸ Recent submenu's timestamp column.</summary>
+    /// time) — for the start page's recent list.</summary>
     public static IReadOnlyList<(string Root, DateTime When)> Recent()
     {
         var roots = new List<(string Root, DateTime When)>();

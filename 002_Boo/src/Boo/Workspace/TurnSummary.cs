@@ -5,8 +5,7 @@ namespace Boo.Workspace;
 
 /// <summary>
 /// El resumen de un turno de la IA, que se queda como una caja pequeña al final del bloque de la respuesta: qué modelo ha contestado, cuánto contexto ocupa la
-/// conversación, cuánto ha tardado y las acciones que ha hecho. El texto se rehace desde los campos para que el navegador de una copia de ventana, que solo
-/// se lleva el HTML, lo escriba igual; el hueco libre y la advertencia se calculan aquí y el HTML solo repasa el nivel.
+/// conversación, cuánto ha tardado y las acciones que ha hecho. El texto se rehace desde los campos; el hueco libre y la advertencia se calculan aquí.
 /// </summary>
 public sealed record TurnSummary(string Provider, string Model, int Seconds, long Context, long Fresh, long Written, int Actions, int Agents, int Files, bool Stopped,
     long ContextWindow = 0)                       // tamaño conocido de la memoria de la IA (si lo dice el proveedor); si no, se supone
@@ -42,7 +41,7 @@ public sealed record TurnSummary(string Provider, string Model, int Seconds, lon
     /// <summary>El nivel del medidor: verde hasta el 70 %, ambar hasta el 90, rojo después (avisar antes del borde).</summary>
     public string ContextLevel => ContextPercent >= 90 ? "full" : ContextPercent >= 70 ? "high" : "ok";
 
-    /// <summary>Explicación del medidor, al pasar el ratón (el HTML lo asigna como tooltip).</summary>
+    /// <summary>Explicación del medidor, al pasar el ratón (la ventana lo asigna como tooltip).</summary>
     public string ContextTip =>
         $"Contexto: lo que ocupa esta conversación en la memoria de trabajo de la IA (tus mensajes, sus respuestas, los archivos " +
         $"que ha leído…): {ContextText}, el {ContextPercent:0} %{(KnowsWindow ? "." : " (tamaño de la memoria supuesto: esta IA no lo dice).")} " +

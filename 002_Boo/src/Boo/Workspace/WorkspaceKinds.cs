@@ -16,8 +16,7 @@ public enum DiffLineKind
     Gap,
 }
 
-/// <summary>What happened to a path between the base commit and the commit under review
-/// (Escritura-016-1).</summary>
+/// <summary>What happened to a path between the base commit and the commit under review.</summary>
 public enum ChangeKind
 {
     Modified,

@@ -168,8 +168,7 @@ public sealed partial class WorkspaceViewModel : IPermissionHost
         }
         if (IsBusy)
         {
-            var queued = new QueuedMessage(text, images, text) { ModeOverride = modeOverride };
-            Queue.Add(queued);
+            Queue.Add(new QueuedMessage(text, images, text) { ModeOverride = modeOverride });
             // Con un agente que lo admite entra ya en el turno; sigue en la cola hasta que lo lee.
             if (_provider is { SupportsLiveMessages: true } live && images.Count == 0 && live.SendLive(text))
                 SaidLive?.Invoke(text);
